@@ -1,0 +1,14 @@
+namespace Archive.Recovery.Core.Providers
+{
+    /// <summary>
+    /// Operations a repository may support.
+    /// </summary>
+    public enum RepositoryCapability
+    {
+        Read,
+        Write,
+        Delete,
+        Move,
+        CreateCollection
+    }
+}
