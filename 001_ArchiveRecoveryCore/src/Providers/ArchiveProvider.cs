@@ -352,7 +352,7 @@ namespace Archive.Recovery.Core.Providers
                     clock.Stop();
                     // Surface to debug.log - a swallowed failure here used to produce an indistinguishable blank volume root.
                     Utilities.MessageHelper.WriteMessage($"LoadIndex failed for {bliKey} after {clock.Elapsed.TotalSeconds:0.0} s: {ex.Message}", false);
-                    Utilities.DiagnosticLog.Add("S3", $"LoadIndex {cacheKey}", ex.Message, error: true, durationMs: clock.ElapsedMilliseconds);
+                    Utilities.DiagnosticLog.Add("S3", $"LoadIndex {cacheKey}", ex.Message, isError: true, durationMs: clock.ElapsedMilliseconds);
                     return null;
                 }
                 clock.Stop();

@@ -59,7 +59,7 @@ namespace Archive.Recovery.Core.Providers
         private const int ActivityLogCapacity = 200;
         private DateTime _lastApiErrorNotification = DateTime.MinValue;
 
-        private void LogActivity(string action, string s3Key, string result, string detail,
+        private void LogActivity(string action, string s3Key, string result, string detail = null,
                                  string requestUrl = null, string requestBody = null, string responseBody = null)
         {
             var entry = new LockActivityEntry

@@ -9,6 +9,7 @@ namespace Archive.Recovery.Core.Providers
         Write,
         Delete,
         Move,
-        CreateCollection
+        CreateCollection,
+        Copy
     }
 }

@@ -94,7 +94,7 @@ namespace Archive.Recovery.Core.Providers
             // reference always matches the immutable providers inside them.
             var directMap = new Dictionary<string, S3DirectProvider>(StringComparer.OrdinalIgnoreCase);
             var archiveMap = new Dictionary<string, ArchiveProvider>(StringComparer.OrdinalIgnoreCase);
-            // When repo names repeat, the last credential wins. Types other than these four get no
+            // When repo names repeat, the last credential wins. Types other than these five get no
             // provider.
             foreach (var cred in credentials)
             {
@@ -102,6 +102,7 @@ namespace Archive.Recovery.Core.Providers
                 {
                     case Credential.RepositoryType.S3Direct:
                     case Credential.RepositoryType.S3Compatible:
+                    case Credential.RepositoryType.Archive:
                         directMap[cred.repo_name] = new S3DirectProvider(cred);
                         break;
                     case Credential.RepositoryType.SevenZip:
@@ -135,6 +136,7 @@ namespace Archive.Recovery.Core.Providers
                     {
                         case Credential.RepositoryType.S3Direct:
                         case Credential.RepositoryType.S3Compatible:
+                        case Credential.RepositoryType.Archive:
                             // Already-known repos keep their old provider even if the new
                             // credential differs. Removed repos are never dropped from the maps.
                             if (!directMap.ContainsKey(cred.repo_name))
@@ -200,6 +202,7 @@ namespace Archive.Recovery.Core.Providers
                 // overwrite and delete rights.
                 case RepositoryCapability.Move:   return cred.allow_overwrite && cred.allow_delete;
                 case RepositoryCapability.CreateCollection: return cred.allow_add;
+                case RepositoryCapability.Copy:   return cred.allow_add;
                 default: return false;
             }
         }

@@ -1,0 +1,171 @@
+using System.Text;
+using Archive.Recovery.Core.Models;
+using Archive.Recovery.Core.Providers;
+using Xunit;
+
+namespace Archive.Recovery.Tests;
+
+public class WriteBehindTests
+{
+    /// <summary>Uploads and deletes through a plain provider once the gate opens; or always fails.</summary>
+    private sealed class GatedBackend : IWriteBehindBackend
+    {
+        private readonly S3DirectProvider _provider;
+        public readonly TaskCompletionSource Gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool Fail;
+        public GatedBackend(S3DirectProvider provider) => _provider = new S3DirectProvider(provider.Credential);
+
+        public async Task<string> UploadAsync(PendingUploadEntry entry, CancellationToken ct)
+        {
+            await Gate.Task.WaitAsync(ct);
+            if (Fail) throw new IOException("storage unreachable");
+            return (await _provider.PutFromFileAsync(entry.S3Key, entry.LocalTempPath, entry.ContentMd5!, ct: ct))!;
+        }
+
+        public async Task DeleteKeysAsync(IList<string> keys, CancellationToken ct)
+        {
+            await Gate.Task;
+            await _provider.BatchDeleteAsync(keys, ct);
+        }
+
+        public Task<List<string>> ListKeysUnderAsync(string folderKey, CancellationToken ct) => _provider.ListKeysUnderAsync(folderKey, ct);
+    }
+
+    private static async Task<string?> InS3(Credential cred, string key)
+    {
+        var plain = new S3DirectProvider(cred);
+        if (!await plain.ExistsAsync(key)) return null;
+        using var s = await plain.OpenReadAsync(key);
+        return await new StreamReader(s).ReadToEndAsync();
+    }
+
+    [Fact]
+    public async Task QueuedFile_IsListedAndReadBeforeUpload_AndInS3AfterFlush()
+    {
+        var cred = StandIns.NewBucket();
+        var provider = new S3DirectProvider(cred);
+        var store = new PendingUploadStore(new TempPaths());
+        var backend = new GatedBackend(provider);
+        provider.EnableWriteBehind(backend, store, null);
+
+        var write = provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "dir/new.txt", Encoding.UTF8.GetBytes("saved")), knownNew: true);
+
+        Assert.Equal("\"" + write.Entry.ContentMd5 + "\"", write.ETag);
+        Assert.Contains(await provider.GetListingAsync(""), e => e.IsDirectory && e.Name == "dir");
+        Assert.Equal(5, (await provider.GetListingAsync("dir")).Single(e => e.Name == "new.txt").Size);
+        using (var read = await provider.OpenReadAsync("dir/new.txt"))
+            Assert.Equal("saved", await new StreamReader(read).ReadToEndAsync());
+        Assert.Equal("av", await new StreamReader(await provider.OpenReadRangeAsync("dir/new.txt", 1, 2)).ReadToEndAsync());
+        Assert.Null(await InS3(cred, "dir/new.txt"));
+        Assert.Equal(1, provider.WriteBehind.PendingWrites);
+
+        backend.Gate.SetResult();
+        Assert.True(await provider.WriteBehind.FlushAsync(null, TimeSpan.FromSeconds(30), default));
+
+        Assert.Equal("saved", await InS3(cred, "dir/new.txt"));
+        Assert.Empty(store.LoadAll());
+        Assert.False(File.Exists(write.Entry.LocalTempPath));
+        Assert.Null(provider.WriteBehind.GetPendingWrite("dir/new.txt"));
+    }
+
+    [Fact]
+    public async Task NewerWrite_SupersedesTheOlder()
+    {
+        var cred = StandIns.NewBucket();
+        var provider = new S3DirectProvider(cred);
+        var store = new PendingUploadStore(new TempPaths());
+        var backend = new GatedBackend(provider);
+        provider.EnableWriteBehind(backend, store, null);
+
+        var first = provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "f.txt", Encoding.UTF8.GetBytes("one")), true);
+        provider.WriteBehind.QueueWrite(Saved.Entry(store, cred.repo_name, "f.txt", Encoding.UTF8.GetBytes("two")), true);
+        backend.Gate.SetResult();
+        Assert.True(await provider.WriteBehind.FlushAsync("f.txt", TimeSpan.FromSeconds(30), default));
+
+        Assert.Equal("two", await InS3(cred, "f.txt"));
+        Assert.False(File.Exists(first.Entry.LocalTempPath));
+        Assert.Empty(store.LoadAll());
+    }
+
+    [Fact]
+    public async Task QueuedDelete_HidesTheKeyAtOnce_ThenDeletes()
+    {
+        var cred = StandIns.NewBucket();
+        var provider = new S3DirectProvider(cred);
+        await provider.PutAsync("keep.txt", new MemoryStream(new byte[1]));
+        await provider.PutAsync("gone.txt", new MemoryStream(new byte[1]));
+        await provider.PutAsync("folder/x.txt", new MemoryStream(new byte[1]));
+        var store = new PendingUploadStore(new TempPaths());
+        var backend = new GatedBackend(provider);
+        provider.EnableWriteBehind(backend, store, null);
+        // A save inside the folder that the delete overtakes.
+        provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "folder/y.txt", new byte[2]), true);
+
+        provider.WriteBehind.QueueDelete("gone.txt", false);
+        provider.WriteBehind.QueueDelete("folder", true);
+
+        Assert.False(await provider.ExistsAsync("gone.txt"));
+        Assert.Null(await provider.GetMetadataAsync("folder/x.txt"));
+        Assert.Equal(new[] { "keep.txt" }, (await provider.GetListingAsync("")).Select(e => e.Name));
+        Assert.Empty(await provider.ListKeysUnderAsync("folder"));
+
+        backend.Gate.SetResult();
+        Assert.True(await provider.WriteBehind.WaitForDeletesAsync("folder/x.txt", TimeSpan.FromSeconds(30), default));
+        Assert.True(await provider.WriteBehind.FlushAsync(null, TimeSpan.FromSeconds(30), default));
+        Assert.Equal(new[] { "keep.txt" }, (await new S3DirectProvider(cred).GetListingAsync("")).Select(e => e.Name));
+        Assert.Empty(store.LoadDeletes());
+        Assert.Empty(store.LoadAll());
+    }
+
+    [Fact]
+    public async Task NewQueue_ResumesWhatTheLastRunLeftInTheStore()
+    {
+        var cred = StandIns.NewBucket();
+        var paths = new TempPaths();
+        var store = new PendingUploadStore(paths);
+        Saved.Entry(store, cred.repo_name, "left.txt", Encoding.UTF8.GetBytes("from last run"));
+        Saved.Entry(store, "another repo", "not-mine.txt", new byte[1]);
+        await new S3DirectProvider(cred).PutAsync("old.txt", new MemoryStream(new byte[1]));
+        store.AddDelete(new PendingDelete { Id = "d1", RepoName = cred.repo_name, S3Key = "old.txt", QueuedAt = DateTime.UtcNow });
+
+        var provider = new S3DirectProvider(cred);
+        provider.EnableWriteBehind(new PendingUploadStore(paths), null);
+        Assert.True(await provider.WriteBehind!.FlushAsync(null, TimeSpan.FromSeconds(30), default));
+
+        Assert.Equal("from last run", await InS3(cred, "left.txt"));
+        Assert.Null(await InS3(cred, "old.txt"));
+        Assert.Equal(new[] { "not-mine.txt" }, store.LoadAll().Select(e => e.S3Key));
+    }
+
+    [Fact]
+    public async Task UploadThatKeepsFailing_RaisesSaveFailed_AndKeepsTheLocalCopy()
+    {
+        var cred = StandIns.NewBucket();
+        var provider = new S3DirectProvider(cred);
+        var store = new PendingUploadStore(new TempPaths());
+        var backend = new GatedBackend(provider) { Fail = true };
+        backend.Gate.SetResult();
+        var failed = new TaskCompletionSource<string>();
+        SaveFailureNotifier.SaveFailedHandler handler = (entry, error) =>
+        {
+            if (entry.RepoName == cred.repo_name) failed.TrySetResult(error);
+        };
+        SaveFailureNotifier.SaveFailed += handler;
+        try
+        {
+            provider.EnableWriteBehind(backend, store, null);
+            var write = provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "f.txt", new byte[3]), true);
+
+            Assert.Equal("storage unreachable", await failed.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.True(write.Failed);
+            Assert.Equal(WriteBehindQueue.MaxAttempts, write.Attempts);
+            Assert.True(File.Exists(write.Entry.LocalTempPath));
+            Assert.Single(store.LoadAll());
+            Assert.True(await provider.WriteBehind.FlushAsync(null, TimeSpan.FromSeconds(1), default));
+        }
+        finally
+        {
+            SaveFailureNotifier.SaveFailed -= handler;
+        }
+    }
+}
