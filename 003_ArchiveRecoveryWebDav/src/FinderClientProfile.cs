@@ -1,4 +1,4 @@
-using Archive.Recovery.Core.Models.Credential;
+using static Archive.Recovery.Core.Models.Credential;
 
 namespace Archive.Recovery.WebDav;
 

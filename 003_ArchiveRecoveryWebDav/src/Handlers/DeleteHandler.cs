@@ -67,7 +67,7 @@ namespace Archive.Recovery.WebDav.Handlers
             // Write-behind applies only to Direct repositories whose provider has a write-behind
             // queue; all other repositories fall through to the synchronous locked delete below.
             var direct = vfs.Router.GetDirectProvider(cred.repo_name);
-            if (direct is { WriteBehind: not null } && cred.repo_type == Credential.RepositoryType.Direct)
+            if (direct is { WriteBehind: not null } && cred.repo_type == Credential.RepositoryType.S3Direct)
             {
                 // Validate the If lock token before queueing the delete.
                 var absPath = req.Url.AbsolutePath;
@@ -119,7 +119,7 @@ namespace Archive.Recovery.WebDav.Handlers
                 {
                     // Direct repos: enforce object locking — acquire auto locks on all child keys
                     // before deleting. The parent key itself is protected by ExecuteWithLockAsync above.
-                    if (cred.repo_type == Credential.RepositoryType.Direct)
+                    if (cred.repo_type == Credential.RepositoryType.S3Direct)
                     {
                         // Locks taken so far are tracked so that a conflict part way through
                         // releases every one already acquired.

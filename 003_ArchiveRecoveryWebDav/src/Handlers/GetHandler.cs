@@ -67,8 +67,8 @@ namespace Archive.Recovery.WebDav.Handlers
                 return;
             }
 
-            if (cred.repo_type == Credential.RepositoryType.GlacierBackup ||
-                cred.repo_type == Credential.RepositoryType.DeepArchive)
+            if (cred.repo_type == Credential.RepositoryType.SevenZip ||
+                cred.repo_type == Credential.RepositoryType.Tar)
             {
                 // Serve from a backup archive
                 await ServeBackupFileAsync(req, resp, pathInfo, vfs, ct);
@@ -204,9 +204,9 @@ namespace Archive.Recovery.WebDav.Handlers
                 var archivePath = indexEntry!.Value.Value.ContainedInArchive;
                 if (string.IsNullOrEmpty(archivePath)) { resp.StatusCode = 404; return; }
 
-                // dontDownload is false, so the archive may be fetched here before the file is
-                // streamed.
-                var archive = await archiveProvider.GetArchive(archivePath, repoName, dontDownload: false);
+                // forceRequery is false, so the machine's cached archive list answers when it has
+                // one.
+                var archive = await archiveProvider.GetArchive(archivePath, repoName, false);
                 if (archive is null) { resp.StatusCode = 404; return; }
 
                 // Opening the stream runs on the thread pool because the archive provider call is

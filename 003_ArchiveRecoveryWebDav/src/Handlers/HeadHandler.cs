@@ -50,8 +50,8 @@ namespace Archive.Recovery.WebDav.Handlers
 
             // Archive files are not resolved in the index here, so any path under an archive
             // repository with a provider answers 200, even if GET would return 404.
-            if (cred.repo_type == Credential.RepositoryType.GlacierBackup ||
-                cred.repo_type == Credential.RepositoryType.DeepArchive)
+            if (cred.repo_type == Credential.RepositoryType.SevenZip ||
+                cred.repo_type == Credential.RepositoryType.Tar)
             {
                 var provider = vfs.Router.GetArchiveProvider(cred.repo_name);
                 if (provider is null) { resp.StatusCode = 404; return; }

@@ -80,7 +80,7 @@ public static class PropFindHandler
             {
                 AppendDesktopIniFile(sb, req.Url.AbsolutePath, cred.repo_type, profile);
             }
-            else if (cred.repo_type == Credential.RepositoryType.Backup || cred.repo_type == Credential.RepositoryType.BackupImmutable)
+            else if (cred.repo_type == Credential.RepositoryType.SevenZip || cred.repo_type == Credential.RepositoryType.Tar)
             {
                 // Tiers: machine / archive / drive / volume path.
                 if (pathInfo.Segments.Length >= 3)
@@ -137,7 +137,7 @@ public static class PropFindHandler
                     LockEntry? knownLock = null;
                     // Lock status comes from cached state for standard repositories only; backup
                     // repositories have no locks.
-                    if (cred.repo_type == Credential.RepositoryType.Standard && lockManager != null)
+                    if (cred.repo_type == Credential.RepositoryType.S3Direct && lockManager != null)
                     {
                         // Standard user - always show overlay from cached metadata (no HTTP).
                         knownLock = lockManager.GetKnownLockStatus(cred, pathInfo.S3Key!);
@@ -238,7 +238,7 @@ public static class PropFindHandler
             AppendDesktopIniFile(sb, "/" + Uri.EscapeDataString(cred.repo_name) + "/desktop.ini", cred.repo_type, profile);
         }
 
-        if (cred.repo_type == Credential.RepositoryType.Backup || cred.repo_type == Credential.RepositoryType.BackupImmutable)
+        if (cred.repo_type == Credential.RepositoryType.SevenZip || cred.repo_type == Credential.RepositoryType.Tar)
         {
             // Machine level: one child per backed-up machine.
             var archiveProvider = vfs.Router.GetArchiveProvider(cred.repo_name);
@@ -314,7 +314,7 @@ public static class PropFindHandler
             string machineId = segs[0];
             try
             {
-                var items = await archiveProvider.GetArchiveCollection(machineId, ignoreInvalidItems: false);
+                var items = await archiveProvider.GetArchiveCollection(machineId, false);
                 // Archive names are de-duplicated case-insensitively, so several items that share
                 // a name produce one folder.
                 var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -492,7 +492,7 @@ public static class PropFindHandler
         {
             // Standard repositories: emit lock details only when this user holds a lock on this resource.
             LockEntry? held = null;
-            if (cred.repo_type == Credential.RepositoryType.Standard && lockManager != null)
+            if (cred.repo_type == Credential.RepositoryType.S3Direct && lockManager != null)
             {
                 held = lockManager.GetHeldLock(cred.repo, entry.S3Key ?? entry.VirtualPath.TrimStart('/'));
             }
@@ -533,7 +533,7 @@ public static class PropFindHandler
             "<D:supportedlock><D:lockentry><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockentry></D:supportedlock>" +
             "{2}" +
             "</D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response>",
-            XmlEscape(Archive.Recovery.Core.Http.VolumePath.Emit(href)),
+            XmlEscape(VolumePath.Emit(href)),
             lastModified.ToString("R"),
             win32Xml,
             DisplayNameFromHref(href),
@@ -560,7 +560,7 @@ public static class PropFindHandler
             "<D:getlastmodified>{2}</D:getlastmodified>" +
             "<Z:Win32FileAttributes xmlns:Z=\"urn:schemas-microsoft-com:\">00000006</Z:Win32FileAttributes>" +
             "</D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response>",
-            XmlEscape(Archive.Recovery.Core.Http.VolumePath.Emit(href)),
+            XmlEscape(VolumePath.Emit(href)),
             size,
             DateTime.UtcNow.ToString("R"));
     }
@@ -573,7 +573,7 @@ public static class PropFindHandler
     private static void AppendFile(StringBuilder sb, string href, VirtualEntry entry, Credential cred, IClientProfile profile,
         LockEntry? activeLock = null)
     {
-        bool isBackup = cred.repo_type != Credential.RepositoryType.Standard;
+        bool isBackup = cred.repo_type != Credential.RepositoryType.S3Direct;
 
         // Lock support: advertise supportedlock; for standard repos where someone else
         // holds a lock, show the lock holder.
@@ -665,7 +665,7 @@ public static class PropFindHandler
             "{5}" +
             "{6}" +
             "</D:prop><D:status>HTTP/1.1 200 OK</D:status></D:propstat></D:response>",
-            XmlEscape(Archive.Recovery.Core.Http.VolumePath.Emit(href)),
+            XmlEscape(VolumePath.Emit(href)),
             entry.Size,
             entry.LastModified.ToString("R"),
             string.IsNullOrEmpty(entry.ETag) ? "" : $"<D:getetag>{XmlEscape(entry.ETag)}</D:getetag>",

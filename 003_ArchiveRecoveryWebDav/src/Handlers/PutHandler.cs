@@ -33,8 +33,8 @@ namespace Archive.Recovery.WebDav.Handlers
             var cred = pathInfo.Credential;
 
             // 1.2 Block archive credentials from uploading
-            if (cred.repo_type == Core.Models.Credential.RepositoryType.ReadOnlyArchive ||
-                cred.repo_type == Core.Models.Credential.RepositoryType.ArchiveRemovable)
+            if (cred.repo_type == Core.Models.Credential.RepositoryType.SevenZip ||
+                cred.repo_type == Core.Models.Credential.RepositoryType.Tar)
             {
                 resp.StatusCode = 403;
                 return;
