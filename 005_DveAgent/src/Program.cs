@@ -619,7 +619,7 @@ public static class Program
                         else
                         {
                             Console.WriteLine("The app was opened again and the volume does not answer; re-mounting it ...");
-                            var revealError = mounter.Remount(forceRelease: true);
+                            var revealError = mounter.Remount(true);
                             if (revealError != null)
                                 Console.WriteLine(revealError);
                             else

@@ -11,12 +11,14 @@ namespace Archive.Recovery.Core.Platform
     {
         public const string AppFolderName = "DataVaultExplorer";
 
+        // DoNotVerify: a folder that does not exist yet still has its path (it is created on first
+        // write), rather than an empty string.
         public string DataDirectory =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName);
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppFolderName);
 
         public string Downloads =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Downloads");
 
-        public string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        public string Documents => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
     }
 }
