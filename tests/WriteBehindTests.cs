@@ -31,22 +31,22 @@ public class WriteBehindTests
         public Task<List<string>> ListKeysUnderAsync(string folderKey, CancellationToken ct) => _provider.ListKeysUnderAsync(folderKey, ct);
     }
 
-    private static async Task<string?> InS3(Credential cred, string key)
+    private static Task<string?> InS3(Credential cred, string key) => Dav.InS3(cred, key);
+
+    /// <summary>A provider over a new bucket, its write-behind going through a gated backend.</summary>
+    private static (Credential, S3DirectProvider, PendingUploadStore, GatedBackend) Queue()
     {
-        var plain = new S3DirectProvider(cred);
-        if (!await plain.ExistsAsync(key)) return null;
-        using var s = await plain.OpenReadAsync(key);
-        return await new StreamReader(s).ReadToEndAsync();
+        var provider = new S3DirectProvider(StandIns.NewBucket());
+        var store = new PendingUploadStore(new TempPaths());
+        var backend = new GatedBackend(provider);
+        provider.EnableWriteBehind(backend, store, null);
+        return (provider.Credential, provider, store, backend);
     }
 
     [Fact]
     public async Task QueuedFile_IsListedAndReadBeforeUpload_AndInS3AfterFlush()
     {
-        var cred = StandIns.NewBucket();
-        var provider = new S3DirectProvider(cred);
-        var store = new PendingUploadStore(new TempPaths());
-        var backend = new GatedBackend(provider);
-        provider.EnableWriteBehind(backend, store, null);
+        var (cred, provider, store, backend) = Queue();
 
         var write = provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "dir/new.txt", Encoding.UTF8.GetBytes("saved")), knownNew: true);
 
@@ -71,11 +71,7 @@ public class WriteBehindTests
     [Fact]
     public async Task NewerWrite_SupersedesTheOlder()
     {
-        var cred = StandIns.NewBucket();
-        var provider = new S3DirectProvider(cred);
-        var store = new PendingUploadStore(new TempPaths());
-        var backend = new GatedBackend(provider);
-        provider.EnableWriteBehind(backend, store, null);
+        var (cred, provider, store, backend) = Queue();
 
         var first = provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "f.txt", Encoding.UTF8.GetBytes("one")), true);
         provider.WriteBehind.QueueWrite(Saved.Entry(store, cred.repo_name, "f.txt", Encoding.UTF8.GetBytes("two")), true);
@@ -90,14 +86,10 @@ public class WriteBehindTests
     [Fact]
     public async Task QueuedDelete_HidesTheKeyAtOnce_ThenDeletes()
     {
-        var cred = StandIns.NewBucket();
-        var provider = new S3DirectProvider(cred);
+        var (cred, provider, store, backend) = Queue();
         await provider.PutAsync("keep.txt", new MemoryStream(new byte[1]));
         await provider.PutAsync("gone.txt", new MemoryStream(new byte[1]));
         await provider.PutAsync("folder/x.txt", new MemoryStream(new byte[1]));
-        var store = new PendingUploadStore(new TempPaths());
-        var backend = new GatedBackend(provider);
-        provider.EnableWriteBehind(backend, store, null);
         // A save inside the folder that the delete overtakes.
         provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "folder/y.txt", new byte[2]), true);
 

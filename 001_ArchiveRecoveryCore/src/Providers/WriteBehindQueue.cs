@@ -282,7 +282,8 @@ public sealed class WriteBehindQueue
             // An older upload of the same key finishes (or stops) first, so it cannot land last.
             await Task.WhenAll(before);
             var ct = write.Cancel!.Token;
-            for (var attempt = 1; attempt <= MaxAttempts; attempt++)
+            var uploaded = false;
+            for (var attempt = 1; attempt <= MaxAttempts && !uploaded; attempt++)
             {
                 await _slots.WaitAsync(ct);
                 try
@@ -293,10 +294,7 @@ public sealed class WriteBehindQueue
                         throw new LockConflictException(held);
                     using (_acquireLock != null ? await _acquireLock(write.S3Key, ct) : null)
                         await _backend.UploadAsync(write.Entry, ct);
-                    Completed(write);
-                    if (write.ReleaseAfterFlush != null && _releaseLock != null)
-                        await _releaseLock(write.ReleaseAfterFlush);
-                    return;
+                    uploaded = true;
                 }
                 catch (Exception ex) when (!write.Discarded)
                 {
@@ -307,8 +305,15 @@ public sealed class WriteBehindQueue
                 {
                     _slots.Release();
                 }
-                if (attempt < MaxAttempts)
+                if (!uploaded && attempt < MaxAttempts)
                     await Task.Delay(TimeSpan.FromSeconds(attempt), ct);
+            }
+            if (uploaded)
+            {
+                Completed(write);
+                if (write.ReleaseAfterFlush != null && _releaseLock != null)
+                    await _releaseLock(write.ReleaseAfterFlush);
+                return;
             }
             write.Failed = true;
             _log?.Invoke($"[WriteBehind] gave up uploading {write.S3Key}; the local copy stays at {write.Entry.LocalTempPath}");
