@@ -124,7 +124,7 @@ public sealed class WriteBehindQueue
     {
         var key = s3Key.TrimEnd('/');
         lock (_sync)
-            return _deletes.Values.Any(d => Covers(d.Delete, key));
+            return DeletedLocked(key);
     }
 
     /// <summary>Asks for the lock to be released once the pending write of the key is uploaded.</summary>
@@ -144,7 +144,7 @@ public sealed class WriteBehindQueue
     {
         lock (_sync)
         {
-            var result = entries.Where(e => !_deletes.Values.Any(d => Covers(d.Delete, (e.S3Key ?? e.VirtualPath.TrimStart('/')).TrimEnd('/'))))
+            var result = entries.Where(e => !DeletedLocked((e.S3Key ?? e.VirtualPath.TrimStart('/')).TrimEnd('/')))
                 .ToList();
             foreach (var write in _writes.Values)
             {
@@ -172,7 +172,7 @@ public sealed class WriteBehindQueue
         var prefix = folderKey.TrimEnd('/') + "/";
         lock (_sync)
         {
-            var result = keys.Where(k => !_deletes.Values.Any(d => Covers(d.Delete, k.TrimEnd('/')))).ToList();
+            var result = keys.Where(k => !DeletedLocked(k.TrimEnd('/'))).ToList();
             result.AddRange(_writes.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal) && !result.Contains(k)));
             return result;
         }
@@ -238,6 +238,9 @@ public sealed class WriteBehindQueue
             return false;
         }
     }
+
+    /// <summary>True when a queued delete covers the (slash-trimmed) key. Call under _sync.</summary>
+    private bool DeletedLocked(string key) => _deletes.Values.Any(d => Covers(d.Delete, key));
 
     private static bool Covers(PendingDelete del, string key)
     {

@@ -57,29 +57,27 @@ public static class XattrStore
         }, ct);
     }
 
-    public static async Task CopySidecarAsync(IAmazonS3 s3, string bucket, string sourceKey, string destKey, CancellationToken ct = default)
-    {
-        try
-        {
-            await s3.CopyObjectAsync(bucket, GetSidecarKey(sourceKey), bucket, GetSidecarKey(destKey), ct);
-        }
-        catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
-        {
-            // No sidecar: nothing to copy.
-        }
-    }
+    public static Task CopySidecarAsync(IAmazonS3 s3, string bucket, string sourceKey, string destKey, CancellationToken ct = default)
+        => TryCopySidecarAsync(s3, bucket, sourceKey, destKey, ct);
 
     public static async Task MoveSidecarAsync(IAmazonS3 s3, string bucket, string sourceKey, string destKey, CancellationToken ct = default)
     {
+        if (await TryCopySidecarAsync(s3, bucket, sourceKey, destKey, ct))
+            await s3.DeleteObjectAsync(bucket, GetSidecarKey(sourceKey), ct);
+    }
+
+    /// <summary>Copies the source's sidecar to the destination's; false when there is none.</summary>
+    private static async Task<bool> TryCopySidecarAsync(IAmazonS3 s3, string bucket, string sourceKey, string destKey, CancellationToken ct)
+    {
         try
         {
             await s3.CopyObjectAsync(bucket, GetSidecarKey(sourceKey), bucket, GetSidecarKey(destKey), ct);
+            return true;
         }
         catch (AmazonS3Exception ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {
-            return;
+            return false;
         }
-        await s3.DeleteObjectAsync(bucket, GetSidecarKey(sourceKey), ct);
     }
 
     public static Task DeleteSidecarAsync(IAmazonS3 s3, string bucket, string key, CancellationToken ct = default)

@@ -39,7 +39,7 @@ namespace Archive.Recovery.WebDav.Handlers
 
             if (cred.repo_type != Credential.RepositoryType.S3Direct || string.IsNullOrEmpty(pathInfo.S3Key))
             {
-                var token = refresh ? ExtractToken(ifHeader!) : NewToken();
+                var token = refresh ? UnlockHandler.ExtractLockToken(ifHeader)! : NewToken();
                 WriteLockAnswer(resp, token, UnmanagedTimeoutSeconds);
                 return;
             }
@@ -75,18 +75,10 @@ namespace Archive.Recovery.WebDav.Handlers
             }
 
             var remaining = (int)Math.Max(0, (entry.ExpiresAt - DateTime.UtcNow).TotalSeconds);
-            WriteLockAnswer(resp, entry.WebDavLockToken ?? ExtractToken(ifHeader!), remaining);
+            WriteLockAnswer(resp, entry.WebDavLockToken ?? UnlockHandler.ExtractLockToken(ifHeader)!, remaining);
         }
 
         private static string NewToken() => "opaquelocktoken:" + Guid.NewGuid().ToString();
-
-        /// <summary>The token inside "(&lt;...&gt;)", or the header trimmed.</summary>
-        private static string ExtractToken(string ifHeader)
-        {
-            var open = ifHeader.IndexOf('<');
-            var close = ifHeader.IndexOf('>', open + 1);
-            return open >= 0 && close > open ? ifHeader.Substring(open + 1, close - open - 1) : ifHeader.Trim();
-        }
 
         private static void WriteLockAnswer(IDavResponse resp, string token, int timeoutSeconds)
         {

@@ -77,7 +77,7 @@ namespace Archive.Recovery.WebDav.Handlers
         /// "&lt;abc&gt;" gives "abc". A header without brackets is returned trimmed, and an empty
         /// header gives null.
         /// </summary>
-        private static string? ExtractLockToken(string? header)
+        internal static string? ExtractLockToken(string? header)
         {
             if (string.IsNullOrEmpty(header)) return null;
             int start = header.IndexOf('<');
