@@ -176,6 +176,7 @@ public class WebDavTests
 
         await dav.PutDirectAsync(Team, "made/one.txt", "one");
         await dav.PutDirectAsync(Team, "file.txt", "file");
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await dav.SendAsync("MKCOL", dav.PathOf(Team, "file.txt") + "/")).StatusCode);
         var to = (string path) => ("Destination", dav.Base + path);
 
         Assert.Equal(HttpStatusCode.Created, (await dav.SendAsync("COPY", dav.PathOf(Team, "made"), null, to(dav.PathOf(Team, "copied")))).StatusCode);

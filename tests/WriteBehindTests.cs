@@ -110,6 +110,48 @@ public class WriteBehindTests
     }
 
     [Fact]
+    public async Task QueuedDelete_OfAKeyWithoutItsSlash_TakesEverythingUnderIt()
+    {
+        var (cred, provider, _, backend) = Queue();
+        await provider.PutAsync("Old/", Stream.Null);
+        await provider.PutAsync("Old/o.txt", new MemoryStream(new byte[1]));
+
+        provider.WriteBehind!.QueueDelete("Old", false);
+        Assert.Empty(await provider.GetListingAsync(""));
+        Assert.False(await provider.ExistsAsync("Old/o.txt"));
+
+        backend.Gate.SetResult();
+        Assert.True(await provider.WriteBehind.FlushAsync(null, TimeSpan.FromSeconds(30), default));
+        Assert.Empty(await new S3DirectProvider(cred).ListKeysUnderAsync("Old"));
+    }
+
+    [Fact]
+    public async Task QueuedDelete_StoppedByAnotherUsersLock_IsDropped_AndTheFilesStay()
+    {
+        var alice = await StandIns.SignInAsync("alice");
+        var bob = await StandIns.SignInAsync("bob");
+        var cred = bob.Repo(Credential.RepositoryType.S3Direct);
+        var dir = "t" + Guid.NewGuid().ToString("N")[..8];
+        var provider = new S3DirectProvider(cred);
+        foreach (var name in new[] { "/notes.txt", "/sub/a.txt", "/sub/b.txt" })
+            await provider.PutAsync(dir + name, new MemoryStream(Encoding.UTF8.GetBytes(name)));
+        var aliceLocks = new LockManager(StandIns.ApiBase, alice.Key, alice.User, alice.Secret);
+        await aliceLocks.RequestLockAsync(alice.Repo(Credential.RepositoryType.S3Direct), dir + "/notes.txt");
+        await aliceLocks.RequestLockAsync(alice.Repo(Credential.RepositoryType.S3Direct), dir + "/sub/b.txt");
+        var store = new PendingUploadStore(new TempPaths());
+        provider.EnableWriteBehind(store, new LockManager(StandIns.ApiBase, bob.Key, bob.User, bob.Secret));
+
+        provider.WriteBehind!.QueueDelete(dir + "/notes.txt", false);
+        provider.WriteBehind.QueueDelete(dir + "/sub", true);
+        Assert.True(await provider.WriteBehind.FlushAsync(null, TimeSpan.FromSeconds(30), default));
+
+        Assert.Equal("/notes.txt", await InS3(cred, dir + "/notes.txt"));
+        Assert.Equal("/sub/a.txt", await InS3(cred, dir + "/sub/a.txt"));
+        Assert.Empty(store.LoadDeletes());
+        Assert.Equal(new[] { "notes.txt", "sub" }, (await provider.GetListingAsync(dir)).Select(e => e.Name).Order());
+    }
+
+    [Fact]
     public async Task NewQueue_ResumesWhatTheLastRunLeftInTheStore()
     {
         var cred = StandIns.NewBucket();

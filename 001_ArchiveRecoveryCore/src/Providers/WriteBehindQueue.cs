@@ -98,7 +98,7 @@ public sealed class WriteBehindQueue
         return write;
     }
 
-    /// <summary>Queues the delete of a file or of a folder with everything under it.</summary>
+    /// <summary>Queues the delete of a key with everything under it (a folder's marker too when it is one).</summary>
     public void QueueDelete(string s3Key, bool isFolder)
     {
         var del = new PendingDelete
@@ -119,7 +119,7 @@ public sealed class WriteBehindQueue
             return _writes.TryGetValue(s3Key, out var write) ? write : null;
     }
 
-    /// <summary>True when a queued delete covers the key (the key itself or a folder above it).</summary>
+    /// <summary>True when a queued delete covers the key (the key itself or a key above it).</summary>
     public bool IsDeleted(string s3Key)
     {
         var key = s3Key.TrimEnd('/');
@@ -245,7 +245,7 @@ public sealed class WriteBehindQueue
     private static bool Covers(PendingDelete del, string key)
     {
         var deleted = del.S3Key.TrimEnd('/');
-        return key == deleted || del.IsFolder && key.StartsWith(deleted + "/", StringComparison.Ordinal);
+        return key == deleted || key.StartsWith(deleted + "/", StringComparison.Ordinal);
     }
 
     /// <summary>
@@ -273,7 +273,7 @@ public sealed class WriteBehindQueue
     {
         lock (_sync)
         {
-            var before = Discard(del.S3Key, del.IsFolder);
+            var before = Discard(del.S3Key, folder: true);
             _deletes[del.S3Key.TrimEnd('/')] = (del, Task.Run(() => DeleteAsync(del, before)));
         }
     }
@@ -292,10 +292,7 @@ public sealed class WriteBehindQueue
                 try
                 {
                     write.Attempts = attempt;
-                    if (!write.KnownNew && _getLockSnapshot != null
-                        && await _getLockSnapshot(write.S3Key, ct) is { IsAutoLock: false, IsLocalHolder: false } held)
-                        throw new LockConflictException(held);
-                    using (_acquireLock != null ? await _acquireLock(write.S3Key, ct) : null)
+                    using (await LockAsync(write.S3Key, check: !write.KnownNew, ct))
                         await _backend.UploadAsync(write.Entry, ct);
                     uploaded = true;
                 }
@@ -330,6 +327,18 @@ public sealed class WriteBehindQueue
         }
     }
 
+    /// <summary>
+    /// The lock an upload or delete holds on its key; another user's lock throws
+    /// <see cref="LockConflictException"/>. <paramref name="check"/> first looks for a user lock.
+    /// </summary>
+    private async Task<IDisposable?> LockAsync(string key, bool check, CancellationToken ct)
+    {
+        if (check && _getLockSnapshot != null
+            && await _getLockSnapshot(key, ct) is { IsAutoLock: false, IsLocalHolder: false } held)
+            throw new LockConflictException(held);
+        return _acquireLock != null ? await _acquireLock(key, ct) : null;
+    }
+
     private void Completed(PendingWrite write)
     {
         lock (_sync)
@@ -352,19 +361,31 @@ public sealed class WriteBehindQueue
         {
             try
             {
-                var keys = new List<string>();
-                if (del.IsFolder)
+                var keys = await _backend.ListKeysUnderAsync(key, CancellationToken.None);
+                keys.Add(del.IsFolder ? key + "/" : key);
+                // Each file is locked as a queued upload is, and stays locked while it is deleted.
+                var locks = new List<IDisposable?>();
+                try
                 {
-                    keys.AddRange(await _backend.ListKeysUnderAsync(key, CancellationToken.None));
-                    keys.Add(key + "/");
+                    foreach (var file in keys.Where(k => !k.EndsWith("/") && !k.Contains("/.xattr/")))
+                        locks.Add(await LockAsync(file, check: true, CancellationToken.None));
+                    await _backend.DeleteKeysAsync(keys, CancellationToken.None);
                 }
-                else
+                finally
                 {
-                    keys.Add(key);
+                    foreach (var held in locks)
+                        held?.Dispose();
                 }
-                await _backend.DeleteKeysAsync(keys, CancellationToken.None);
                 _store.RemoveDelete(del.Id);
                 _log?.Invoke($"[WriteBehind] deleted {del.S3Key}");
+                error = null;
+                break;
+            }
+            catch (LockConflictException ex)
+            {
+                // Another user's lock: the delete is dropped, not retried, and the keys show again.
+                _store.RemoveDelete(del.Id);
+                _log?.Invoke($"[WriteBehind] did not delete {del.S3Key}: {ex.Message}");
                 error = null;
                 break;
             }

@@ -44,8 +44,10 @@ namespace Archive.Recovery.WebDav.Handlers
                 return;
             }
 
-            // A folder exists when its marker does or when anything is stored under it.
-            if (await provider.ExistsAsync(folderKey + "/", ct) || (await provider.GetListingAsync(folderKey, ct)).Count > 0)
+            // A folder exists when its marker does or when anything is stored under it; a file at
+            // the key itself is an existing resource too.
+            if (await provider.ExistsAsync(folderKey + "/", ct) || await provider.ExistsAsync(folderKey, ct)
+                || (await provider.GetListingAsync(folderKey, ct)).Count > 0)
             {
                 resp.StatusCode = 405;
                 return;
