@@ -207,28 +207,9 @@ public static class FinderMetadataPolicy
 
     private static void WriteSyntheticLock(IDavRequest req, IDavResponse resp)
     {
-        // Stateless: a fresh GUID token per response.
+        // Stateless: a fresh GUID token per response, in the answer LOCK gives.
         var token = "opaquelocktoken:" + System.Guid.NewGuid().ToString();
-        var xml = string.Format(
-            "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
-            "<D:prop xmlns:D=\"DAV:\">" +
-              "<D:lockdiscovery>" +
-                "<D:activelock>" +
-                  "<D:locktype><D:write/></D:locktype>" +
-                  "<D:lockscope><D:exclusive/></D:lockscope>" +
-                  "<D:depth>0</D:depth>" +
-                  "<D:timeout>Second-600</D:timeout>" +
-                  "<D:locktoken><D:href>{0}</D:href></D:locktoken>" +
-                "</D:activelock>" +
-              "</D:lockdiscovery>" +
-            "</D:prop>", token);
-        // Lock-Token header and body carry the same token.
-        resp.StatusCode = 200;
-        resp.AddHeader("Lock-Token", "<" + token + ">");
-        resp.ContentType = "application/xml; charset=utf-8";
-        var bytes = System.Text.Encoding.UTF8.GetBytes(xml);
-        resp.ContentLength64 = bytes.Length;
-        resp.OutputStream.Write(bytes, 0, bytes.Length);
+        Handlers.LockHandler.WriteLockAnswer(resp, token, 600);
     }
 
     /// <summary>

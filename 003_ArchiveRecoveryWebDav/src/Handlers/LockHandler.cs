@@ -80,7 +80,8 @@ namespace Archive.Recovery.WebDav.Handlers
 
         private static string NewToken() => "opaquelocktoken:" + Guid.NewGuid().ToString();
 
-        private static void WriteLockAnswer(IDavResponse resp, string token, int timeoutSeconds)
+        /// <summary>A 200 answer holding the lock: Lock-Token header and lockdiscovery body carry the same token.</summary>
+        internal static void WriteLockAnswer(IDavResponse resp, string token, int timeoutSeconds)
         {
             var xml =
                 "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
