@@ -223,6 +223,12 @@ public class WebDavTests
 
         var found = await dav.BodyAsync("PROPFIND", dav.PathOf(Team, "p.txt"), Depth0);
         Assert.Contains("xmlns:P0=\"urn:example\">blue &amp; green</P0:color>", found);
+
+        // A property in no namespace comes back well-formed; a write the store refuses is no success.
+        await dav.SendAsync("PROPPATCH", dav.PathOf(Team, "p.txt"), patch.Replace("<Z:color>blue &amp; green</Z:color>", "<plain xmlns=\"\">x</plain>"));
+        Assert.Contains("<plain xmlns=\"\">x</plain>", System.Xml.Linq.XDocument.Parse(await dav.BodyAsync("PROPFIND", dav.PathOf(Team, "p.txt"), Depth0)).ToString());
+        dav.Repo(Credential.RepositoryType.S3Compatible).repo = "no-such-bucket";
+        Assert.Equal(500, (int)(await dav.SendAsync("PROPPATCH", dav.PathOf(Credential.RepositoryType.S3Compatible, "p.txt"), patch)).StatusCode);
     }
 
     [Fact]
@@ -260,6 +266,9 @@ public class WebDavTests
         await new LockManager(StandIns.ApiBase, bob.Key, bob.User, bob.Secret).RequestLockAsync(bob.Repo(Team), dav.Folder + "/bobs.docx");
         using var direct = await Dav.StartAsync(writeBehind: false);
         Assert.Equal(423, (int)(await direct.SendAsync("PUT", dav.PathOf(Team, "bobs.docx"), "alice's")).StatusCode);
+        Assert.Equal(423, (int)(await dav.SendAsync("PUT", dav.PathOf(Team, "bobs.docx"), "alice's queued")).StatusCode);
+        Assert.Equal(423, (int)(await dav.SendAsync("DELETE", dav.PathOf(Team, "bobs.docx"))).StatusCode);
+        Assert.True(await dav.Server.Engine.FlushWriteBehindAsync(TimeSpan.FromSeconds(30)));
         Assert.Equal(423, (int)(await direct.SendAsync("LOCK", dav.PathOf(Team, "bobs.docx"), lockInfo)).StatusCode);
         Assert.Equal("bob's", await Dav.InS3(cred, dav.Folder + "/bobs.docx"));
 
@@ -315,5 +324,10 @@ public class WebDavTests
         Assert.Contains(longName, await dav.BodyAsync("PROPFIND", dav.PathOf(Team), Depth1));
 
         Assert.Equal("short", await dav.BodyAsync("GET", "/team%20files/" + dav.Folder.ToUpperInvariant() + "/short.txt"));
+        // Two keys that differ only in case: once another case has been resolved, an exact request still gets its own.
+        await dav.PutDirectAsync(Team, "Twin.txt", "upper");
+        await dav.PutDirectAsync(Team, "twin.txt", "lower");
+        await dav.SendAsync("GET", dav.PathOf(Team, "TWIN.TXT"));
+        Assert.Equal("lower", await dav.BodyAsync("GET", dav.PathOf(Team, "twin.txt")));
     }
 }

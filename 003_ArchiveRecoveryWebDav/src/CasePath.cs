@@ -83,9 +83,11 @@ public static class CasePath
 
         var lowerRequested = requested.ToLowerInvariant();
         var cacheKey = CacheKey(pathInfo.RepoName, lowerRequested);
-        // A cached real spelling skips both the existence check and the listings.
-        if (Cache.TryGetValue(cacheKey, out var known))
-            return Apply(pathInfo, requested, known, escapedRequestPath);
+        // A cached spelling equal to the request skips both the existence check and the listings.
+        // Another spelling is taken only when the exact key is missing, since two keys may differ
+        // only in case; the walk below then finds it in the cache again.
+        if (Cache.TryGetValue(cacheKey, out var known) && string.Equals(known, requested, StringComparison.Ordinal))
+            return pathInfo;
 
         try
         {

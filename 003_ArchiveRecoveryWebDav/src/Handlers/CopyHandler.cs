@@ -56,8 +56,10 @@ namespace Archive.Recovery.WebDav.Handlers
                 // An unknown destination repo is a conflict, not a missing source.
                 resp.StatusCode = 409; return;
             }
-            // Copies across repositories are refused; the repo name match ignores case.
-            if (!string.Equals(destPath.RepoName, pathInfo.RepoName, System.StringComparison.OrdinalIgnoreCase))
+            // Copies across repositories are refused; the repo name match ignores case. A
+            // repository root is no object key, so it is never a destination either.
+            if (!string.Equals(destPath.RepoName, pathInfo.RepoName, System.StringComparison.OrdinalIgnoreCase)
+                || destPath.IsRepoRoot)
             {
                 resp.StatusCode = 403; return;
             }
@@ -79,8 +81,6 @@ namespace Archive.Recovery.WebDav.Handlers
             }
 
             var srcKey = pathInfo.S3Key!;
-            // A root-level destination leaves the key null, which the null-forgiving operator does
-            // not check.
             var dstKey = destPath.S3Key!;
             var dstRepo = pathInfo.RepoName!;
             // Copy, answer 201 and close the response, then notify the shell.

@@ -76,8 +76,8 @@ namespace Archive.Recovery.WebDav.Handlers
                 // is sent.
                 bool queue404OnEmptyIfToken = pathInfo.IsDirectory || absPath.EndsWith("/");
                 var ifToken = req.Headers["If"];
-                // An empty or absent If header skips token validation entirely, so the delete is
-                // queued without checking locks.
+                // A given If token must match the held lock; without one, the router's lock rules
+                // are met now, so another session's lock answers 423 before the delete is queued.
                 if (!string.IsNullOrEmpty(ifToken))
                 {
                     if (!lockManager.ValidateLockToken(cred.repo, pathInfo.S3Key, ifToken, out var expectedLock))
@@ -85,6 +85,11 @@ namespace Archive.Recovery.WebDav.Handlers
                         RepositoryRouter.WriteLockConflictResponse(resp, expectedLock);
                         return;
                     }
+                }
+                else
+                {
+                    await router.ExecuteWithLockAsync(cred, pathInfo.S3Key, null, () => Task.CompletedTask, resp, ct);
+                    if (resp.StatusCode == 423) return;
                 }
 
                 // The response is 204 as soon as the delete is queued; failures inside the queue

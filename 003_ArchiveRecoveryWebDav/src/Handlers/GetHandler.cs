@@ -237,9 +237,9 @@ namespace Archive.Recovery.WebDav.Handlers
         // index key "<Letter>:"; any other segment is returned unchanged.
         private static string DriveDisplayToKey(string segment)
         {
-            // Requires a letter and the " Drive" suffix; "C Drive" (7 characters) becomes "C:",
-            // while "Data Drive" becomes "D:" since only the first character is kept.
-            if (segment.Length >= 7
+            // Only the display form itself, a letter and " Drive" (7 characters): "C Drive" becomes
+            // "C:", while a longer name such as "Data Drive" stays as it is.
+            if (segment.Length == 7
                 && segment.EndsWith(" Drive")
                 && char.IsLetter(segment[0]))
             {

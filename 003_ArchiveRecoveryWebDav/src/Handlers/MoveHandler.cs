@@ -44,6 +44,11 @@ namespace Archive.Recovery.WebDav.Handlers
             {
                 resp.StatusCode = 409; return;
             }
+            // A repository root is no object key, so nothing is moved onto it.
+            if (destPath.IsRepoRoot)
+            {
+                resp.StatusCode = 403; return;
+            }
 
             var directProvider = vfs.Router.GetDirectProvider(cred.repo_name);
             var crossRepo = !string.Equals(destPath.RepoName, pathInfo.RepoName, System.StringComparison.OrdinalIgnoreCase);

@@ -129,6 +129,12 @@ public static class PropFindHandler
 
                 // Try as a file first.
                 var provider = vfs.Router.GetDirectProvider(cred.repo_name);
+                // A repository without a provider has nothing to list.
+                if (provider == null)
+                {
+                    resp.StatusCode = 404;
+                    return;
+                }
                 // A file hit is tried first; only when there is no metadata is the key treated as
                 // a folder.
                 var entry = provider != null ? await provider.GetMetadataAsync(pathInfo.S3Key!, ct) : null;
@@ -188,9 +194,10 @@ public static class PropFindHandler
                         // "Folder/") or just a missing path? An object store has no real
                         // directories; the placeholder is the only evidence one ever existed.
                         bool isEmptyDir = false;
-                        // Any exception from the existence probe counts as "not a folder", which
-                        // ends in 404.
-                        try { isEmptyDir = await provider!.ExistsAsync(pathInfo.S3Key!.TrimEnd('/') + "/", ct); } catch { }
+                        // A failed existence probe answers 500, so the client does not take an
+                        // existing folder for a deleted one.
+                        try { isEmptyDir = await provider!.ExistsAsync(pathInfo.S3Key!.TrimEnd('/') + "/", ct); }
+                        catch { resp.StatusCode = 500; return; }
                         if (isEmptyDir)
                             AppendCollection(sb, req.Url.AbsolutePath, DateTime.UtcNow, null, profile, cred);
                         else
@@ -332,6 +339,10 @@ public static class PropFindHandler
             catch (Exception ex)
             {
                 MessageHelper.WriteMessage($"[PROPFIND] Backup archive listing failed for {pathInfo.RepoName}/{machineId}: {ex.Message}", back_list_item: false, store_on_diag: false);
+                // Shown as a visible "(error - ...)" entry, as the repository listing does, so the
+                // machine does not look empty.
+                AppendCollection(sb, "/" + Uri.EscapeDataString(pathInfo.RepoName) + "/" + Uri.EscapeDataString(machineId) + "/(error - " + XmlEscape(ex.Message) + ")/",
+                    DateTime.UtcNow, null, profile, pathInfo.Credential);
             }
         }
         else if (segs.Length == 2)
@@ -735,11 +746,12 @@ public static class PropFindHandler
                 int end = kv.Key.IndexOf('}');
                 if (end > 0) { ns = kv.Key.Substring(1, end - 1); local = kv.Key.Substring(end + 1); }
             }
-            // Each property gets its own prefix (P0, P1, …), so two keys from different namespaces
-            // never share one. The counter advances only for emitted entries.
+            // Each namespaced property gets its own prefix (P0, P1, …), so two keys from different
+            // namespaces never share one; a key without one is emitted unprefixed in no namespace.
+            // The counter advances only for emitted entries.
             string pfx = "P" + n;
             if (string.IsNullOrEmpty(ns))
-                sb.AppendFormat("<{0}:{1}>{2}</{0}:{1}>", pfx, local, XmlEscape(kv.Value));
+                sb.AppendFormat("<{0} xmlns=\"\">{1}</{0}>", local, XmlEscape(kv.Value));
             else
                 sb.AppendFormat("<{0}:{1} xmlns:{0}=\"{2}\">{3}</{0}:{1}>", pfx, local, XmlEscape(ns), XmlEscape(kv.Value));
             n++;
@@ -823,7 +835,7 @@ public static class PropFindHandler
 
     /// <summary>Accept both "X:" and "X Drive" for the persisted-index addressing segment.</summary>
     private static string DriveDisplayToKey(string segment) =>
-        (segment.Length >= 7 && segment.EndsWith(" Drive") && char.IsLetter(segment[0])) ? segment[0] + ":" : segment;
+        (segment.Length == 7 && segment.EndsWith(" Drive") && char.IsLetter(segment[0])) ? segment[0] + ":" : segment;
 
     /// <summary>True when the segment names a drive: "X:" or "X Drive".</summary>
     private static bool IsDriveSegment(string s) =>

@@ -11,8 +11,8 @@ namespace Archive.Recovery.WebDav.Handlers
 {
     /// <summary>
     /// Static handler for PROPPATCH. It records every property named in set or remove blocks and
-    /// always answers 207 with each one reported as 200 OK, whether or not the attribute write
-    /// succeeded.
+    /// answers 207 with each one reported as 200 OK; a body that is not XML answers 400 and a
+    /// failed attribute write 500.
     /// </summary>
     public static class PropPatchHandler
     {
@@ -84,7 +84,9 @@ namespace Archive.Recovery.WebDav.Handlers
                 }
                 catch
                 {
-                    // Ignore badly-formed XML
+                    // Badly-formed XML is a bad request: nothing is stored.
+                    resp.StatusCode = 400;
+                    return;
                 }
             }
 
@@ -107,7 +109,9 @@ namespace Archive.Recovery.WebDav.Handlers
                     }
                     catch
                     {
-                        // If xattr write fails, don't block the response
+                        // A failed attribute write is not reported as stored.
+                        resp.StatusCode = 500;
+                        return;
                     }
                 }
             }

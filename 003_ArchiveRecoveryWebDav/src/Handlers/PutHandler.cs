@@ -175,6 +175,17 @@ namespace Archive.Recovery.WebDav.Handlers
                         pendingUploadStore.Remove(uploadEntry.Id);
                         return;
                     }
+                    // Without a token the router's lock rules are met now, as on the synchronous
+                    // path, so another session's lock answers 423 instead of failing the upload later.
+                    if (string.IsNullOrEmpty(ifHeader))
+                    {
+                        await router.ExecuteWithLockAsync(cred, pathInfo.S3Key, null, () => Task.CompletedTask, resp, ct);
+                        if (resp.StatusCode == 423)
+                        {
+                            pendingUploadStore.Remove(uploadEntry.Id);
+                            return;
+                        }
+                    }
 
                     // Wait for pending deletes of this key before queuing the write;
                     // if they don't finish in time, ask the client to retry.
@@ -225,6 +236,8 @@ namespace Archive.Recovery.WebDav.Handlers
                         resp.StatusCode = 201;
                         ShellNotifier.NotifyFileCreated(pathInfo.RepoName, pathInfo.S3Key);
                         uploadedOk = true;
+                        if (newETag != null)
+                            lockManager.NotifyFileModified(cred.repo, pathInfo.S3Key, newETag);
                         return;
                     }
 

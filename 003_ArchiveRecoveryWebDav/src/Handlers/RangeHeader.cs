@@ -81,8 +81,8 @@ namespace Archive.Recovery.WebDav.Handlers
                 {
                     // Only an explicit zero marks the range unsatisfiable. An unparsable suffix
                     // such as "bytes=-" or "bytes=-x" also leaves suffixLength at 0, but toText is
-                    // empty or non-numeric there, so the caller streams the whole object.
-                    if (suffixLength == 0L && toText.Length > 0)
+                    // not all zeros there, so the caller streams the whole object.
+                    if (toText.Length > 0 && toText.TrimStart('0').Length == 0)
                         unsatisfiable = true; // "bytes=-0" has no bytes to serve
                     return false;
                 }
