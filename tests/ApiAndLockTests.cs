@@ -177,6 +177,10 @@ public class ApiAndLockTests
         Assert.True(context.Entry.IsAutoLock && context.Entry.IsLocalHolder);
         Assert.Equal(LockState.Locked, context.Entry.State);
         Assert.StartsWith("Lock service unavailable", apiError);
+
+        // A running API that refuses the lock (not bob's repository) gives no offline lock.
+        var bob = ManagerFor(await StandIns.SignInAsync("bob"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bob.TryAcquireAutoLockAsync(alice.Repo(Credential.RepositoryType.S3Compatible), NewKey()));
     }
 
     [Fact]

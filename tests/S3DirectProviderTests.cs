@@ -74,6 +74,13 @@ public class S3DirectProviderTests
         Assert.Equal(new[] { "moved/", "moved/a.txt", "moved/deep/b.txt" }, movedKeys.OrderBy(k => k));
         Assert.Empty(await provider.ListKeysUnderAsync("src"));
 
+        // A copy that fails part way removes what it copied, not what the destination held.
+        await provider.PutAsync("dest/own.txt", new MemoryStream(new byte[1]));
+        var sources = await provider.PrepareMoveAsync("copy", "dest");
+        await provider.DeleteAsync("copy/a.txt");
+        await Assert.ThrowsAnyAsync<Exception>(() => provider.CopyAllForMoveAsync(sources!, "copy", "dest"));
+        Assert.Equal(new[] { "dest/own.txt" }, await provider.ListKeysUnderAsync("dest"));
+
         await provider.BatchDeleteAsync(movedKeys);
         await provider.DeleteAsync("moved");
         Assert.Empty(await provider.ListKeysUnderAsync("moved"));
@@ -87,7 +94,9 @@ public class S3DirectProviderTests
         var other = await ProviderWith();
 
         Assert.False(await provider.MoveAsync("one.txt", "renamed.txt"));
+        await provider.ApplyXattrPatchAsync("renamed.txt", new Dictionary<string, string> { ["{urn:x}color"] = "red" }, null, null);
         Assert.False(await provider.CrossRepoMoveAsync(other, "renamed.txt", "there.txt"));
+        Assert.Equal("red", (await other.GetMetadataAsync("there.txt"))!.ExtendedProperties!["{urn:x}color"]);
         Assert.True(await provider.CrossRepoMoveAsync(other, "dir", "dir2"));
 
         Assert.Equal("body of one.txt", await ReadAsync(await other.OpenReadAsync("there.txt")));

@@ -69,6 +69,22 @@ public class WriteBehindTests
     }
 
     [Fact]
+    public async Task QueuedFile_MovedToAnotherRepository_GoesThereAndNotUp()
+    {
+        var (cred, provider, store, backend) = Queue();
+        var other = new S3DirectProvider(StandIns.NewBucket());
+        provider.WriteBehind!.QueueWrite(Saved.Entry(store, cred.repo_name, "m.txt", Encoding.UTF8.GetBytes("pending")), knownNew: true);
+
+        Assert.False(await provider.CrossRepoMoveAsync(other, "m.txt", "m.txt"));
+
+        backend.Gate.SetResult();
+        Assert.True(await provider.WriteBehind.FlushAsync(null, TimeSpan.FromSeconds(30), default));
+        Assert.Equal("pending", await InS3(other.Credential, "m.txt"));
+        Assert.Null(await InS3(cred, "m.txt"));
+        Assert.Empty(store.LoadAll());
+    }
+
+    [Fact]
     public async Task NewerWrite_SupersedesTheOlder()
     {
         var (cred, provider, store, backend) = Queue();

@@ -10,8 +10,8 @@ namespace Archive.Recovery.Core.Providers
 {
     /// <summary>
     /// Lists machines and backups in the bucket, loads per-backup file indexes (memory, then disk
-    /// cache, then S3) and extracts single files from the packages. Index loads are thread-safe;
-    /// _cache is a plain Dictionary with no locking.
+    /// cache, then S3) and extracts single files from the packages. Index loads and the archive
+    /// list cache are thread-safe.
     /// </summary>
     public class ArchiveProvider
     {
@@ -19,7 +19,7 @@ namespace Archive.Recovery.Core.Providers
         /// Archive lists per machine prefix. Only a fully paged listing is stored; a listing that
         /// throws is returned partial and not cached.
         /// </summary>
-        private readonly Dictionary<string, List<S3BackupItem>> _cache = new();
+        private readonly ConcurrentDictionary<string, List<S3BackupItem>> _cache = new();
         private readonly Credential _credential;
         // Per-backup archive index (one entry per file in the backup), keyed by machine/backup.
         // Bounded: once the loaded entries exceed MaxIndexEntries the least recently used
@@ -182,8 +182,8 @@ namespace Archive.Recovery.Core.Providers
         {
             // Cached per machineId, case-sensitive. forceRequery bypasses the cache and replaces
             // the entry on success.
-            if (!forceRequery && _cache.ContainsKey(machineId))
-                return _cache[machineId];
+            if (!forceRequery && _cache.TryGetValue(machineId, out var cached))
+                return cached;
 
             var objects = new List<S3BackupItem>();
             using var _S3Client = new Amazon.S3.AmazonS3Client(_credential.ui, _credential.getSecret, _credential.AWSRegion);
@@ -424,7 +424,7 @@ namespace Archive.Recovery.Core.Providers
             }
             else
             {
-                _cache.Remove(machineId);
+                _cache.TryRemove(machineId, out _);
                 lock (_streamCache)
                 {
                     // The trailing "/" stops machine "A" from matching keys of machine "AB".

@@ -939,9 +939,10 @@ namespace Archive.Recovery.Core.Providers
                     await Task.Delay(500 + (attempt * 250), ct);
                     attempt++;
                 }
-                catch (InvalidOperationException ex)
+                catch (InvalidOperationException ex) when (ex.InnerException != null)
                 {
-                    // Backend unavailable — return stub lock so the operation is still allowed.
+                    // Backend unreachable (a refusal has no inner exception and is thrown on) —
+                    // return stub lock so the operation is still allowed.
                     NotifyApiError("Lock service unavailable: " + ex.Message);
                     LogActivity("Stub Lock", s3Key, "Offline", "Backend unavailable");
                     return new AutoLockContext(new LockEntry
@@ -990,16 +991,23 @@ namespace Archive.Recovery.Core.Providers
                         return;
                     }
 
-                    // Try to reconnect on every heartbeat tick while offline
+                    // Try to reconnect on every heartbeat tick while offline, telling the server
+                    // whether the file was modified meanwhile
                     try
                     {
-                        await ReconnectAsync(entry, fileModified: false);
+                        await ReconnectAsync(entry, fileModified: entry.FileModifiedWhileLocked);
                     }
                     catch (LockConflictException cex)
                     {
                         MessageHelper.WriteMessage(
                             $"[LockManager] Heartbeat reconnect conflict for {entry.S3Key}: {cex.Message}", false, false);
                         LogActivity("Reconnect Conflict", entry.S3Key, "Conflict", cex.Message);
+                        // The server refused the lock for good: it is no longer held, so later
+                        // ticks neither retry it nor report the conflict again.
+                        entry.State = LockState.Conflict;
+                        _heldLocks.TryRemove(LockKey(entry.RepoName, entry.S3Key), out _);
+                        _supersededTokens.TryRemove(LockKey(entry.RepoName, entry.S3Key), out _);
+                        PersistLocks();
                         LockConflict?.Invoke(this, entry);
                     }
                     catch { /* still offline — retry next tick */ }

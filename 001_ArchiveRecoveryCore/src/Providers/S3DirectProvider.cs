@@ -513,8 +513,8 @@ public class S3DirectProvider
             {
                 // Collect the failed keys to retry them individually
                 retryKeys = new List<string>();
-                // Only the keys S3 reports as failed are retried. Errors on the individual retries
-                // are swallowed, so the method can return with some keys still present.
+                // Only the keys S3 reports as failed are retried. An error on an individual retry
+                // is thrown, so the caller never takes a key that is still present as deleted.
                 foreach (var err in ex.Response.DeleteErrors)
                     retryKeys.Add(err.Key);
             }
@@ -523,7 +523,7 @@ public class S3DirectProvider
             {
                 // Fall back to individual deletes for failed items
                 foreach (var key in retryKeys)
-                    try { await s3.DeleteObjectAsync(_credential.repo, key, ct); } catch { /* best effort */ }
+                    await s3.DeleteObjectAsync(_credential.repo, key, ct);
             }
         }
     }
@@ -568,7 +568,7 @@ public class S3DirectProvider
         {
             // Get source size and use multipart copy for S3 objects > 5GB
             var headMeta = await s3.GetObjectMetadataAsync(_credential.repo, sourceKey, ct);
-            await CopyLargeObjectAsync(s3, _credential.repo, sourceKey, destKey, headMeta.ContentLength, ct);
+            await CopyLargeObjectAsync(s3, _credential.repo, sourceKey, destKey, headMeta, ct);
         }
 
         // Any outcome except NotFound is handled as a single object: a normal copy, or a multipart
@@ -648,16 +648,10 @@ public class S3DirectProvider
             // Roll back the partial destination so the move leaves no half-written copy.
             try
             {
-                var rollbackKeys = new List<string>();
-                var rollbackReq = new ListObjectsV2Request { BucketName = _credential.repo, Prefix = destPrefix };
-                bool rollbackTruncated;
-                do
-                {
-                    var r = await s3.ListObjectsV2Async(rollbackReq, ct);
-                    if (r.S3Objects != null) foreach (var o in r.S3Objects) if (o != null && o.Key != null) rollbackKeys.Add(o.Key);
-                    rollbackReq.ContinuationToken = r.NextContinuationToken;
-                    rollbackTruncated = r.IsTruncated ?? false;
-                } while (rollbackTruncated);
+                // Only the copies that landed are removed: objects of the destination that no copy
+                // replaced stay.
+                var rollbackKeys = allKeys.Where((k, i) => tasks[i].IsCompletedSuccessfully)
+                    .Select(k => destPrefix + k.Substring(sourcePrefix.Length)).ToList();
                 // Delete requests are split into batches of 1000 keys, matching the batch size in
                 // BatchDeleteAsync. For example, 2,500 keys go out as batches of 1000, 1000 and
                 // 500.
@@ -716,8 +710,9 @@ public class S3DirectProvider
             if (retryKeys != null)
             {
                 DiagnosticLog.Add("S3", $"DeleteSource retry: {retryKeys.Count} keys", null, true);
+                // A failed retry is thrown, so a move does not report success with sources left.
                 foreach (var key in retryKeys)
-                    try { await s3.DeleteObjectAsync(_credential.repo, key, ct); } catch { /* best effort */ }
+                    await s3.DeleteObjectAsync(_credential.repo, key, ct);
             }
         }
         DiagnosticLog.Add("S3", "DeleteSource done");
@@ -746,8 +741,7 @@ public class S3DirectProvider
     /// </summary>
     public async Task<List<string>?> PrepareMoveAsync(string sourceKey, string destKey, CancellationToken ct = default)
     {
-        // Unlike CopyForMoveAsync, this does not forget the destination's cached existence, so a
-        // remembered "missing" entry can outlive the move for up to the TTL.
+        ForgetExistence(destKey);
         using var s3 = CreateClient();
         // A single object (not a folder) is a valid move source too. Only treat the source
         // as a folder when no exact object exists at that key.
@@ -779,7 +773,7 @@ public class S3DirectProvider
             // S3 CopyObject has a 5GB source limit but multipart copy supports up to 5TB.
             // Get the source size and use multipart copy for large objects (> 5GB).
             var headMeta = await s3.GetObjectMetadataAsync(_credential.repo, sourceKey, ct);
-            await CopyLargeObjectAsync(s3, _credential.repo, sourceKey, destKey, headMeta.ContentLength, ct);
+            await CopyLargeObjectAsync(s3, _credential.repo, sourceKey, destKey, headMeta, ct);
         }
 
         if (!prepNotFound)
@@ -865,16 +859,10 @@ public class S3DirectProvider
             DiagnosticLog.Add("S3", $"CopyAll FAILED", inner.Message, true);
             try
             {
-                var rollbackKeys = new List<string>();
-                var rollbackReq = new ListObjectsV2Request { BucketName = _credential.repo, Prefix = destPrefix };
-                bool rollbackTruncated;
-                do
-                {
-                    var r = await s3.ListObjectsV2Async(rollbackReq, ct);
-                    if (r.S3Objects != null) foreach (var o in r.S3Objects) if (o != null && o.Key != null) rollbackKeys.Add(o.Key);
-                    rollbackReq.ContinuationToken = r.NextContinuationToken;
-                    rollbackTruncated = r.IsTruncated ?? false;
-                } while (rollbackTruncated);
+                // Only the copies that landed are removed: objects of the destination that no copy
+                // replaced stay.
+                var rollbackKeys = sourceKeys.Where((k, i) => tasks[i].IsCompletedSuccessfully)
+                    .Select(k => destPrefix + k.Substring(sourcePrefix.Length)).ToList();
                 for (int i = 0; i < rollbackKeys.Count; i += 1000)
                 {
                     var count = Math.Min(1000, rollbackKeys.Count - i);
@@ -928,7 +916,7 @@ public class S3DirectProvider
         if (copyTooLarge)
         {
             var headMeta = await s3.GetObjectMetadataAsync(_credential.repo, sourceKey, ct);
-            await CopyLargeObjectAsync(s3, _credential.repo, sourceKey, destKey, headMeta.ContentLength, ct);
+            await CopyLargeObjectAsync(s3, _credential.repo, sourceKey, destKey, headMeta, ct);
         }
 
         // The sidecar is copied only for a single object. On the folder path, sidecars under the
@@ -994,16 +982,10 @@ public class S3DirectProvider
             DiagnosticLog.Add("S3", $"CopyAll FAILED", inner.Message, true);
             try
             {
-                var rollbackKeys = new List<string>();
-                var rollbackReq = new ListObjectsV2Request { BucketName = _credential.repo, Prefix = destPrefix };
-                bool rollbackTruncated;
-                do
-                {
-                    var r = await s3.ListObjectsV2Async(rollbackReq, ct);
-                    if (r.S3Objects != null) foreach (var o in r.S3Objects) if (o != null && o.Key != null) rollbackKeys.Add(o.Key);
-                    rollbackReq.ContinuationToken = r.NextContinuationToken;
-                    rollbackTruncated = r.IsTruncated ?? false;
-                } while (rollbackTruncated);
+                // Only the copies that landed are removed: objects of the destination that no copy
+                // replaced stay.
+                var rollbackKeys = allKeys.Where((k, i) => tasks[i].IsCompletedSuccessfully)
+                    .Select(k => destPrefix + k.Substring(sourcePrefix.Length)).ToList();
                 for (int i = 0; i < rollbackKeys.Count; i += 1000)
                 {
                     var count = Math.Min(1000, rollbackKeys.Count - i);
@@ -1050,7 +1032,7 @@ public class S3DirectProvider
             {
                 // Get source size for multipart copy of objects > 5GB
                 var headMeta2 = await s3.GetObjectMetadataAsync(bucket, sourceKey, ct);
-                await CopyLargeObjectAsync(s3, bucket, sourceKey, destKey, headMeta2.ContentLength, ct);
+                await CopyLargeObjectAsync(s3, bucket, sourceKey, destKey, headMeta2, ct);
             }
         }
         finally
@@ -1063,18 +1045,24 @@ public class S3DirectProvider
     /// Copy a large S3 object (> 5GB) using multipart upload.
     /// S3 CopyObject has a 5GB source size limit; multipart copy supports up to 5TB.
     /// </summary>
-    private static async Task CopyLargeObjectAsync(AmazonS3Client s3, string bucket, string sourceKey, string destKey, long objectSize, CancellationToken ct)
+    private static async Task CopyLargeObjectAsync(AmazonS3Client s3, string bucket, string sourceKey, string destKey, GetObjectMetadataResponse source, CancellationToken ct)
     {
+        var objectSize = source.ContentLength;
         // Each part copies at most PartSize bytes. A 12 GiB source becomes 25 parts: 24 full parts
         // of 500 MiB and a last part of 288 MiB. PartSize is an int, so widen it to long before
         // any multiplication.
         const int PartSize = 500 * 1024 * 1024; // 500MB per part
 
-        var initResp = await s3.InitiateMultipartUploadAsync(new InitiateMultipartUploadRequest
+        // The copy keeps the source's content type and user metadata, as a plain server-side copy does.
+        var init = new InitiateMultipartUploadRequest
         {
             BucketName = bucket,
-            Key = destKey
-        }, ct);
+            Key = destKey,
+            ContentType = source.Headers.ContentType
+        };
+        foreach (var name in source.Metadata.Keys)
+            init.Metadata.Add(name, source.Metadata[name]);
+        var initResp = await s3.InitiateMultipartUploadAsync(init, ct);
 
         var uploadId = initResp.UploadId;
         var parts = new List<PartETag>();
@@ -1139,12 +1127,13 @@ public class S3DirectProvider
         {
             try
             {
+                // Not the request's token: after a cancellation the abort must still run.
                 await s3.AbortMultipartUploadAsync(new AbortMultipartUploadRequest
                 {
                     BucketName = bucket,
                     Key = destKey,
                     UploadId = uploadId
-                }, ct);
+                }, CancellationToken.None);
             }
             catch { /* best effort cleanup */ }
 
@@ -1160,10 +1149,12 @@ public class S3DirectProvider
     /// <returns>false when a single object was moved, true when a folder was moved.</returns>
     public async Task<bool> CrossRepoMoveAsync(S3DirectProvider dest, string srcKey, string dstKey, CancellationToken ct = default)
     {
-        // Existence is checked directly on S3 and never through the write-behind overlay or the
-        // existence cache. A pending local write is not treated as a source object here, even
-        // though OpenReadAsync below would read it from the queue.
-        bool found;
+        // Existence is checked directly on S3 and never through the existence cache. A saved file
+        // still pending in the write-behind queue is a source object too: OpenReadAsync below reads
+        // it from the queue.
+        bool pending = WriteBehind?.GetPendingWrite(srcKey) != null;
+        bool found = pending;
+        if (!found)
         {
             using var existsCheck = CreateClient();
             try { await existsCheck.GetObjectMetadataAsync(_credential.repo, srcKey, ct); found = true; }
@@ -1173,11 +1164,17 @@ public class S3DirectProvider
         if (found)
         {
             // A single object is streamed through this process, because the copy has to reach a
-            // bucket that uses another credential. The source is only deleted after the put
-            // returns.
+            // bucket that uses another credential, and its properties go with it. The source is
+            // only deleted after the put returns.
             using (var stream = await OpenReadAsync(srcKey, ct))
                 await dest.PutAsync(dstKey, stream, ct: ct);
+            using (var s3 = CreateClient())
+                if (await XattrStore.DecodeAsync(s3, _credential.repo, srcKey, null, ct) is { } props)
+                    await dest.ApplyXattrPatchAsync(dstKey, props, null, null, ct);
             await DeleteAsync(srcKey, ct);
+            // The queued save is dropped, so it does not bring the moved file back.
+            if (pending)
+                WriteBehind!.QueueDelete(srcKey, isFolder: false);
             return false;
         }
 
@@ -1199,8 +1196,8 @@ public class S3DirectProvider
         }
 
         var allDestKeys = new List<string>(allKeys.Count);
-        // Destination keys are computed once and also serve as the list for the rollback delete.
-        // That rollback removes only the keys this move would have written, not the whole prefix.
+        // Destination keys are computed once; the rollback delete takes those whose copy landed,
+        // never the whole prefix nor an object there that a failed copy left as it was.
         for (int i = 0; i < allKeys.Count; i++) allDestKeys.Add(dstPrefix + allKeys[i].Substring(srcPrefix.Length));
 
         // Every cross-bucket copy downloads and uploads through memory or a stream, so concurrency
@@ -1222,7 +1219,7 @@ public class S3DirectProvider
         {
             // Errors from the rollback are swallowed so that the copy error is the one rethrown.
             // The source keys are then left untouched.
-            try { await dest.BatchDeleteAsync(allDestKeys, ct); } catch { }
+            try { await dest.BatchDeleteAsync(allDestKeys.Where((k, i) => tasks[i].IsCompletedSuccessfully).ToList(), ct); } catch { }
             copyError.Throw();
         }
 
