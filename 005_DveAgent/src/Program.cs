@@ -21,9 +21,9 @@ public static class Program
 
     public static async Task<int> Main(string[] args)
     {
-        // The first argument is the command only when it is not an option, so "dve-agent --url x"
-        // still means run.
-        var command = args.Length > 0 && !args[0].StartsWith("-") ? args[0].ToLowerInvariant() : "run";
+        // The first argument is the command only when it is not an option (the help options
+        // aside), so "dve-agent --url x" still means run.
+        var command = args.Length > 0 && (!args[0].StartsWith("-") || args[0] is "-h" or "--help") ? args[0].ToLowerInvariant() : "run";
         try
         {
             switch (command)
@@ -36,8 +36,6 @@ public static class Program
                     return Status();
                 case "logout":
                     return Logout();
-                // This case is reachable only for "help"; "-h" and "--help" start with "-" and
-                // become "run" above.
                 case "--help" or "help" or "-h":
                     PrintUsage();
                     return 0;
@@ -184,10 +182,11 @@ public static class Program
             var paths = new DefaultAppPaths();
             Directory.CreateDirectory(paths.DataDirectory);
             var logPath = Path.Combine(paths.DataDirectory, "dve-agent.log");
-            var writer = new CappedLogWriter(logPath);
+            // The shared log writer is not thread-safe: it is wrapped once, so writes to stdout and
+            // stderr take one lock; both console streams are wrapped too because background tasks
+            // and Kestrel write concurrently.
+            var writer = TextWriter.Synchronized(new CappedLogWriter(logPath));
             writer.WriteLine($"# dve-agent {DateTime.Now:yyyy-MM-dd HH:mm:ss}  pid {Environment.ProcessId}");
-            // Both console streams are wrapped in Synchronized because background tasks and
-            // Kestrel write concurrently and the shared log writer is not thread-safe.
             Console.SetOut(TextWriter.Synchronized(new TeeWriter(Console.Out, writer)));
             Console.SetError(TextWriter.Synchronized(new TeeWriter(Console.Error, writer)));
             Console.WriteLine($"Log:         {logPath}");
