@@ -51,7 +51,7 @@ namespace Archive.Recovery.Core.Providers
         // can inject one explicitly.
         private readonly IndexDiskCache _diskCache;
 
-        // WEBDAV_DIAG §3: the off-machine proof for the path-resolution ladder.
+        // Entry names sampled into each miss line of the resolve log.
         public const int ResolveLogSampleEntries = 40;
         /// <summary>
         /// Size cap handed to LogFile.Append for the resolve log.
@@ -160,18 +160,18 @@ namespace Archive.Recovery.Core.Providers
         {
             // Returns null when nothing matches; the first match wins, and the list's order comes
             // from a parallel build.
-            var _archiveCollection = await GetArchiveCollection(machineId, forceRequery);
+            var archiveCollection = await GetArchiveCollection(machineId, forceRequery);
             if (archiveName.Contains('/'))
             {
                 // "name/dataset" form: the first part is a substring match on the archive name,
                 // the second an exact DataSet match. Segments after the second are ignored.
                 var splitName = archiveName.Split("/");
-                return _archiveCollection.FirstOrDefault(a => a.S3_ArchiveName.Contains(splitName[0]) && a.S3_DataSet == splitName[1]);
+                return archiveCollection.FirstOrDefault(a => a.S3_ArchiveName.Contains(splitName[0]) && a.S3_DataSet == splitName[1]);
             }
             else
             {
                 // Substring match, so a short name can pick a longer archive that contains it.
-                return _archiveCollection.FirstOrDefault(a => a.S3_ArchiveName.Contains(archiveName));
+                return archiveCollection.FirstOrDefault(a => a.S3_ArchiveName.Contains(archiveName));
             }
 
         }
@@ -186,14 +186,14 @@ namespace Archive.Recovery.Core.Providers
                 return cached;
 
             var objects = new List<S3BackupItem>();
-            using var _S3Client = new Amazon.S3.AmazonS3Client(_credential.ui, _credential.getSecret, _credential.AWSRegion);
+            using var s3 = new Amazon.S3.AmazonS3Client(_credential.ui, _credential.getSecret, _credential.AWSRegion);
             var request = new ListObjectsV2Request { BucketName = _credential.repo, Prefix = machineId };
             try
             {
                 ListObjectsV2Response response;
                 do
                 {
-                    response = await _S3Client.ListObjectsV2Async(request);
+                    response = await s3.ListObjectsV2Async(request);
                     // Build the S3BackupItems of this page in parallel; invalid items
                     // never reach the objects list.
                     if (response.S3Objects is not null)
@@ -558,8 +558,7 @@ namespace Archive.Recovery.Core.Providers
                 if (byName is not null)
                     return byName;
 
-                // WEBDAV_DIAG §3: proof we cannot reconstruct off-machine - one line per MISS;
-                // sample capped so a full-directory refresh does not spam it.
+                // One line per MISS, its sample capped so a full-directory refresh does not spam it.
                 try
                 {
                     // Capped at ResolveLogSampleEntries names, with the rest counted, so a large

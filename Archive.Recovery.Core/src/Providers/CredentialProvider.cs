@@ -33,8 +33,7 @@ namespace Archive.Recovery.Core.Providers
             // Non-success HTTP status throws; only success bodies are parsed, and an empty body
             // yields null.
             response.EnsureSuccessStatusCode();
-            var _response = JsonConvert.DeserializeObject<ApiResponse>(await response.Content.ReadAsStringAsync());
-            return _response;
+            return JsonConvert.DeserializeObject<ApiResponse>(await response.Content.ReadAsStringAsync());
         }
 
         public void Save(ApiResponse apiResponse)

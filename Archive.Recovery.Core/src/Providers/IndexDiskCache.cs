@@ -85,7 +85,7 @@ public sealed class IndexDiskCache
                 // manual edit) is detected and treated as a miss rather than
                 // silently serving a partial index.
                 valid = header is not null
-                    && header.v == 1
+                    && header.v == FormatVersion
                     && string.Equals(header.bucket, bucket, StringComparison.Ordinal)
                     && string.Equals(header.key, key, StringComparison.Ordinal)
                     && string.Equals(header.etag, etag, StringComparison.Ordinal)
@@ -147,7 +147,7 @@ public sealed class IndexDiskCache
                 {
                     writer.Write(JsonConvert.SerializeObject(new Header
                     {
-                        v = 1, bucket = bucket, key = key, etag = etag,
+                        v = FormatVersion, bucket = bucket, key = key, etag = etag,
                         length = length, chars = json.Length,
                     }));
                     // The header must be a single line because TryRead splits it off with

@@ -220,7 +220,7 @@ namespace Archive.Recovery.Core.Providers
         }
 
         // ------------------------------------------------------------------
-        // RequestLockAsync — Phase 2 / Phase 4 acquire
+        // RequestLockAsync
         // ------------------------------------------------------------------
         public async Task<LockEntry> RequestLockAsync(
             Credential cred,
@@ -284,7 +284,7 @@ namespace Archive.Recovery.Core.Providers
         }
 
         // ------------------------------------------------------------------
-        // RenewLockAsync — Phase 3 heartbeat
+        // RenewLockAsync
         // ------------------------------------------------------------------
         public async Task RenewLockAsync(LockEntry entry, CancellationToken ct = default)
         {
@@ -486,7 +486,7 @@ namespace Archive.Recovery.Core.Providers
         }
 
         // ------------------------------------------------------------------
-        // ReconnectAsync — Phase 7 restoration
+        // ReconnectAsync
         // ------------------------------------------------------------------
         public async Task<LockEntry> ReconnectAsync(LockEntry offlineEntry, bool fileModified, CancellationToken ct = default)
         {
@@ -892,8 +892,7 @@ namespace Archive.Recovery.Core.Providers
             entry.FileModifiedWhileLocked = true;
             PersistLocks();
             // Fire-and-forget renewal (async background enqueue)
-            var captured = entry;
-            _ = RenewLockAsync(captured).ContinueWith(t =>
+            _ = RenewLockAsync(entry).ContinueWith(t =>
             {
                 if (!t.IsFaulted && !t.IsCanceled) PersistLocks();
             });
@@ -972,8 +971,7 @@ namespace Archive.Recovery.Core.Providers
             {
                 var entry = kv.Value;
                 if (entry.IsAutoLock) continue; // skip ephemeral write locks
-                var captured = entry;
-                _ = Task.Run(() => ProcessHeartbeatForEntry(captured));
+                _ = Task.Run(() => ProcessHeartbeatForEntry(entry));
             }
         }
 

@@ -626,11 +626,10 @@ public class S3DirectProvider
         var tasks = new List<Task>(allKeys.Count);
         foreach (var srcKey in allKeys)
         {
-            var capturedSrc = srcKey;
             // This mirrors each key under the destination prefix. With source "a/b/" and
             // destination "c/", the key "a/b/x/y.txt" becomes "c/x/y.txt".
             var dstKey = destPrefix + srcKey.Substring(sourcePrefix.Length);
-            tasks.Add(CopySingleAsync(s3, _credential.repo, capturedSrc, dstKey, sem, ct));
+            tasks.Add(CopySingleAsync(s3, _credential.repo, srcKey, dstKey, sem, ct));
         }
 
         DiagnosticLog.Add("S3", $"CopyAll: {allKeys.Count} copies started");
@@ -839,12 +838,11 @@ public class S3DirectProvider
         var tasks = new List<Task>(sourceKeys.Count);
         foreach (var srcKey in sourceKeys)
         {
-            var capturedSrc = srcKey;
             // The source prefix is rebuilt from sourceKey, so the keys in sourceKeys must be the
             // ones PrepareMoveAsync returned for that same key. Otherwise Substring cuts off the
             // wrong part of the key.
             var dstKey = destPrefix + srcKey.Substring(sourcePrefix.Length);
-            tasks.Add(CopySingleAsync(s3, _credential.repo, capturedSrc, dstKey, sem, ct));
+            tasks.Add(CopySingleAsync(s3, _credential.repo, srcKey, dstKey, sem, ct));
         }
 
         DiagnosticLog.Add("S3", $"CopyAll: {sourceKeys.Count} copies started");
@@ -965,9 +963,8 @@ public class S3DirectProvider
         var tasks = new List<Task>(allKeys.Count);
         foreach (var srcKey in allKeys)
         {
-            var capturedSrc = srcKey;
             var dstKey = destPrefix + srcKey.Substring(sourcePrefix.Length);
-            tasks.Add(CopySingleAsync(s3, _credential.repo, capturedSrc, dstKey, sem, ct));
+            tasks.Add(CopySingleAsync(s3, _credential.repo, srcKey, dstKey, sem, ct));
         }
 
         DiagnosticLog.Add("S3", $"CopyAll: {allKeys.Count} copies started");
@@ -1031,8 +1028,8 @@ public class S3DirectProvider
             if (tooLarge)
             {
                 // Get source size for multipart copy of objects > 5GB
-                var headMeta2 = await s3.GetObjectMetadataAsync(bucket, sourceKey, ct);
-                await CopyLargeObjectAsync(s3, bucket, sourceKey, destKey, headMeta2, ct);
+                var headMeta = await s3.GetObjectMetadataAsync(bucket, sourceKey, ct);
+                await CopyLargeObjectAsync(s3, bucket, sourceKey, destKey, headMeta, ct);
             }
         }
         finally
@@ -1206,9 +1203,7 @@ public class S3DirectProvider
         var tasks = new List<Task>(allKeys.Count);
         for (int i = 0; i < allKeys.Count; i++)
         {
-            var sk = allKeys[i];
-            var dk = allDestKeys[i];
-            tasks.Add(CrossCopySingleAsync(dest, sk, dk, sem, ct));
+            tasks.Add(CrossCopySingleAsync(dest, allKeys[i], allDestKeys[i], sem, ct));
         }
 
         ExceptionDispatchInfo? copyError = null;
@@ -1257,11 +1252,11 @@ public class S3DirectProvider
     /// </summary>
     private sealed class S3WriteBehindBackend : IWriteBehindBackend
     {
-        private readonly S3DirectProvider _p;
+        private readonly S3DirectProvider _provider;
 
-        public S3WriteBehindBackend(S3DirectProvider p)
+        public S3WriteBehindBackend(S3DirectProvider provider)
         {
-            _p = p;
+            _provider = provider;
         }
 
         /// <summary>
@@ -1269,7 +1264,7 @@ public class S3DirectProvider
         /// WriteFailed instead of treating the upload as saved.
         /// </summary>
         public Task<string?> UploadAsync(PendingUploadEntry entry, CancellationToken ct)
-            => _p.PutFromFileAsync(entry.S3Key, entry.LocalTempPath, entry.ContentMd5, entry.ContentType ?? "application/octet-stream", ct);
+            => _provider.PutFromFileAsync(entry.S3Key, entry.LocalTempPath, entry.ContentMd5, entry.ContentType ?? "application/octet-stream", ct);
 
         public async Task DeleteKeysAsync(IList<string> keys, CancellationToken ct)
         {
@@ -1282,7 +1277,7 @@ public class S3DirectProvider
                 if (!key.EndsWith("/") && !key.Contains("/.xattr/"))
                     allKeys.Add(XattrStore.GetSidecarKey(key));
             }
-            await _p.BatchDeleteAsync(allKeys, ct);
+            await _provider.BatchDeleteAsync(allKeys, ct);
         }
 
         /// <summary>
@@ -1290,6 +1285,6 @@ public class S3DirectProvider
         /// into the keys the queue deletes itself.
         /// </summary>
         public Task<List<string>> ListKeysUnderAsync(string folderKey, CancellationToken ct)
-            => _p.ListKeysUnderRawAsync(folderKey, ct);
+            => _provider.ListKeysUnderRawAsync(folderKey, ct);
     }
 }
