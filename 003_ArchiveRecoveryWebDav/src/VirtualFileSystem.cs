@@ -274,10 +274,10 @@ namespace Archive.Recovery.WebDav
             public StrippedRequest(IDavRequest inner, string strippedEscapedPath)
             {
                 _inner = inner;
-                var suffix = inner.Url;
+                var original = inner.Url;
                 // Scheme and authority come from the original URL and the query is kept; only the
                 // path is swapped for the stripped one.
-                _url = new Uri(suffix.GetLeftPart(UriPartial.Authority) + strippedEscapedPath + suffix.Query,
+                _url = new Uri(original.GetLeftPart(UriPartial.Authority) + strippedEscapedPath + original.Query,
                     UriKind.Absolute);
             }
 

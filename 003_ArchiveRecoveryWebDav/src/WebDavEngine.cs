@@ -96,7 +96,7 @@ namespace Archive.Recovery.WebDav
             => LogFile.Append(LogPath, DateTime.Now.ToString("HH:mm:ss.fff") + " " + message + "\r\n", MaxLogBytes);
 
         /// <summary>Rotate the debug log aside if it has grown past <paramref name="maxBytes"/>.</summary>
-        public static bool RotateIfLarge(string path, long maxBytes = 64 * 1024 * 1024)
+        public static bool RotateIfLarge(string path, long maxBytes = MaxLogBytes)
             => LogFile.RotateIfLarge(path, maxBytes);
 
         public async Task HandleRequestAsync(IDavRequest req, IDavResponse resp, CancellationToken ct)
@@ -209,7 +209,7 @@ namespace Archive.Recovery.WebDav
                         break;
                     default:
                         resp.StatusCode = 405;
-                        resp.AddHeader("Allow", "OPTIONS, PROPFIND, PROPPATCH, HEAD, GET, PUT, DELETE, COPY, MOVE, MKCOL, LOCK, UNLOCK");
+                        resp.AddHeader("Allow", OptionsHandler.AllowedMethods);
                         break;
                 }
             }

@@ -104,10 +104,9 @@ namespace Archive.Recovery.WebDav
                     continue;
                 }
 
-                var capturedCtx = context;
                 // Each request runs on its own pool task so one slow request never blocks
                 // accepting others; the task is not awaited.
-                _ = Task.Run(() => HandleRequest(capturedCtx, ct), ct);
+                _ = Task.Run(() => HandleRequest(context, ct), ct);
             }
         }
 

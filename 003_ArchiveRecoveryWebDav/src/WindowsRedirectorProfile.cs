@@ -35,5 +35,5 @@ public sealed class WindowsRedirectorProfile : IClientProfile
     /// Shells reject path+filename above MAX_PATH (260 chars including the trailing NUL, so
     /// 259 usable).
     /// </summary>
-    public int MaxClientPathLength => 259;
+    public int MaxClientPathLength => WindowsPathLimit.MaxUncPath;
 }

@@ -74,7 +74,7 @@ namespace Archive.Recovery.WebDav.Handlers
                 // A trailing slash counts as a folder even when the path info does not mark it as
                 // one; this flag is passed to the queue and also chooses which shell notification
                 // is sent.
-                bool queue404OnEmptyIfToken = pathInfo.IsDirectory || absPath.EndsWith("/");
+                bool isFolder = pathInfo.IsDirectory || absPath.EndsWith("/");
                 var ifToken = req.Headers["If"];
                 // A given If token must match the held lock; without one, the router's lock rules
                 // are met now, so another session's lock answers 423 before the delete is queued.
@@ -94,9 +94,9 @@ namespace Archive.Recovery.WebDav.Handlers
 
                 // The response is 204 as soon as the delete is queued; failures inside the queue
                 // are not reported to this client.
-                direct.WriteBehind.QueueDelete(pathInfo.S3Key, queue404OnEmptyIfToken);
+                direct.WriteBehind.QueueDelete(pathInfo.S3Key, isFolder);
                 resp.StatusCode = 204;
-                if (queue404OnEmptyIfToken)
+                if (isFolder)
                     ShellNotifier.NotifyFolderDeleted(pathInfo.RepoName, pathInfo.S3Key);
                 else
                     ShellNotifier.NotifyFileDeleted(pathInfo.RepoName, pathInfo.S3Key);

@@ -134,9 +134,9 @@ namespace Archive.Recovery.WebDav.Handlers
             resp.ContentType = MimeTypes.GetContentType(pathInfo.S3Key);
 
             var rangeHeader = req.Headers["Range"];
-            // TryParse yields three outcomes: a satisfiable range (206), a malformed or
-            // unsatisfiable header (416), or no usable range (full 200).
-            if (RangeHeader.TryParse(rangeHeader, entry.Size, out var range, out var malformed))
+            // TryParse yields three outcomes: a satisfiable range (206), an unsatisfiable range
+            // (416), or no usable range (full 200).
+            if (RangeHeader.TryParse(rangeHeader, entry.Size, out var range, out var unsatisfiable))
             {
                 resp.StatusCode = 206;
                 // Both ends are inclusive: for a 10000-byte object and bytes=-512 this gives
@@ -148,7 +148,7 @@ namespace Archive.Recovery.WebDav.Handlers
                     pathInfo.S3Key, range.From, range.To, ct);
                 await rangeStream.CopyToAsync(resp.OutputStream, 81920, ct);
             }
-            else if (malformed)
+            else if (unsatisfiable)
             {
                 // RFC 7233 §4.4: client sent a Range header that we can't
                 // honour — respond 416 and advertise the full resource length.
@@ -177,36 +177,36 @@ namespace Archive.Recovery.WebDav.Handlers
             try
             {
                 var segs = pathInfo.Segments;
-                // At least repository name, backup id and arcdate folder are needed; shorter paths
+                // At least machine id, archive name and drive folder are needed; shorter paths
                 // cannot name a file inside an archive.
                 if (segs is null || segs.Length < 3) { resp.StatusCode = 404; return; }
 
-                var repoName = segs[0];
-                var backupId = segs[1];
-                // Segments[2] is the arcdate folder (possibly in "<DriveLetter> Drive"
+                var machineId = segs[0];
+                var archiveName = segs[1];
+                // Segments[2] is the drive folder (possibly in "<DriveLetter> Drive"
                 // display form); Segments[3..] is the path inside the index.
-                var arcDateKey = DriveDisplayToKey(segs[2]);
-                // Example: segments [repo, id, "C Drive", "Users", "a.txt"] give index path
+                var driveKey = DriveDisplayToKey(segs[2]);
+                // Example: segments [machine, archive, "C Drive", "Users", "a.txt"] give index path
                 // "C:/Users/a.txt".
                 var indexPath = segs.Length > 3
-                    ? arcDateKey + "/" + string.Join("/", segs, 3, segs.Length - 3)
-                    : arcDateKey;
+                    ? driveKey + "/" + string.Join("/", segs, 3, segs.Length - 3)
+                    : driveKey;
 
                 var archiveProvider = vfs.Router.GetArchiveProvider(pathInfo.RepoName);
                 if (archiveProvider is null) { resp.StatusCode = 404; return; }
 
-                var index = await archiveProvider.LoadIndexAsync(repoName, backupId, ct);
+                var index = await archiveProvider.LoadIndexAsync(machineId, archiveName, ct);
                 if (index is null) { resp.StatusCode = 404; return; }
 
-                var ip = new IndexProvider(pathInfo.RepoName, repoName, index);
-                if (!ip.TryResolve(indexPath, out var indexEntry)) { resp.StatusCode = 404; return; }
+                var indexProvider = new IndexProvider(pathInfo.RepoName, machineId, index);
+                if (!indexProvider.TryResolve(indexPath, out var indexEntry)) { resp.StatusCode = 404; return; }
 
                 var archivePath = indexEntry!.Value.Value.ContainedInArchive;
                 if (string.IsNullOrEmpty(archivePath)) { resp.StatusCode = 404; return; }
 
                 // forceRequery is false, so the machine's cached archive list answers when it has
                 // one.
-                var archive = await archiveProvider.GetArchive(archivePath, repoName, false);
+                var archive = await archiveProvider.GetArchive(archivePath, machineId, false);
                 if (archive is null) { resp.StatusCode = 404; return; }
 
                 // Opening the stream runs on the thread pool because the archive provider call is

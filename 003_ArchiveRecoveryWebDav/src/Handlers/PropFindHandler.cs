@@ -632,12 +632,12 @@ public static class PropFindHandler
         // LastModified and the attributes fall back to "00000020".
         if (!isBackup && profile.EmitWin32Properties)
         {
-            string? lmt = null, ct = null, attr = null;
+            string? lmt = null, created = null, attr = null;
             entry.ExtendedProperties?.TryGetValue("{urn:schemas-microsoft-com:}Win32LastModifiedTime", out lmt);
-            entry.ExtendedProperties?.TryGetValue("{urn:schemas-microsoft-com:}Win32CreationTime",     out ct);
+            entry.ExtendedProperties?.TryGetValue("{urn:schemas-microsoft-com:}Win32CreationTime",     out created);
             entry.ExtendedProperties?.TryGetValue("{urn:schemas-microsoft-com:}Win32FileAttributes",   out attr);
             lmt ??= entry.LastModified.ToString("R");
-            ct  ??= entry.LastModified.ToString("R");
+            created ??= entry.LastModified.ToString("R");
             attr ??= "00000020";
             // Auto-locks never change the attributes; only explicit locks do, with the local
             // holder and a remote holder getting different values.
@@ -655,7 +655,7 @@ public static class PropFindHandler
             }
             win32Xml =
                 $"<Z:Win32LastModifiedTime xmlns:Z=\"urn:schemas-microsoft-com:\">{XmlEscape(lmt)}</Z:Win32LastModifiedTime>" +
-                $"<Z:Win32CreationTime xmlns:Z=\"urn:schemas-microsoft-com:\">{XmlEscape(ct)}</Z:Win32CreationTime>" +
+                $"<Z:Win32CreationTime xmlns:Z=\"urn:schemas-microsoft-com:\">{XmlEscape(created)}</Z:Win32CreationTime>" +
                 $"<Z:Win32FileAttributes xmlns:Z=\"urn:schemas-microsoft-com:\">{attr}</Z:Win32FileAttributes>";
         }
 
@@ -695,12 +695,12 @@ public static class PropFindHandler
     /// </summary>
     private static string CreationDateIso(VirtualEntry entry)
     {
-        string? ct;
+        string? created;
         // The stored time is parsed as UTC when it carries no zone. If it is absent or
         // unparseable, LastModified is used instead, converted to UTC.
         if (entry.ExtendedProperties != null &&
-            entry.ExtendedProperties.TryGetValue("{urn:schemas-microsoft-com:}Win32CreationTime", out ct) &&
-            DateTime.TryParse(ct, System.Globalization.CultureInfo.InvariantCulture,
+            entry.ExtendedProperties.TryGetValue("{urn:schemas-microsoft-com:}Win32CreationTime", out created) &&
+            DateTime.TryParse(created, System.Globalization.CultureInfo.InvariantCulture,
                               System.Globalization.DateTimeStyles.AdjustToUniversal |
                               System.Globalization.DateTimeStyles.AssumeUniversal, out var parsed))
             return parsed.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");

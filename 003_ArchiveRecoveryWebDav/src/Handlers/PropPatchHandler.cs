@@ -116,7 +116,7 @@ namespace Archive.Recovery.WebDav.Handlers
                 }
             }
 
-            var dav = (XNamespace)"DAV:";
+            XNamespace dav = "DAV:";
 
             // Build response PropStat listing reported properties
             var propElements = new List<XElement>();

@@ -17,7 +17,7 @@ namespace Archive.Recovery.WebDav.Handlers
     {
         public static async Task HandleAsync(IDavRequest req, IDavResponse resp, PathInfo pathInfo, VirtualFileSystem vfs, RepositoryRouter router, LockManager lockManager, PendingUploadStore? pendingUploadStore, CancellationToken ct)
         {
-            // Step 1: Validate
+            // Validate
             if (pathInfo.IsNotFound || pathInfo.Credential == null)
             {
                 resp.StatusCode = 404;
@@ -32,7 +32,7 @@ namespace Archive.Recovery.WebDav.Handlers
 
             var cred = pathInfo.Credential;
 
-            // 1.2 Block archive credentials from uploading
+            // Block archive credentials from uploading
             if (cred.repo_type == Core.Models.Credential.RepositoryType.SevenZip ||
                 cred.repo_type == Core.Models.Credential.RepositoryType.Tar)
             {
@@ -40,7 +40,7 @@ namespace Archive.Recovery.WebDav.Handlers
                 return;
             }
 
-            // 1.3 Block uploads to credentials without allow_add permission
+            // Block uploads to credentials without allow_add permission
             if (!cred.allow_add)
             {
                 resp.StatusCode = 403;
@@ -72,7 +72,7 @@ namespace Archive.Recovery.WebDav.Handlers
                 return;
             }
 
-            // 1.4: Try to create a local backup copy for write-back caching
+            // Try to create a local backup copy for write-back caching
             PendingUploadEntry? uploadEntry = null;
             bool uploadedOk = false;
 
@@ -157,7 +157,7 @@ namespace Archive.Recovery.WebDav.Handlers
                     return;
                 }
 
-                // 1.5, 1.6, 1.7: Queue-based write or fall through to direct upload
+                // Queue-based write or fall through to direct upload
                 if (provider.WriteBehind != null && uploadEntry != null)
                 {
                     // Server-side lock pre-check before queuing.
