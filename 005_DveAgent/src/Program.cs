@@ -203,7 +203,7 @@ public static class Program
         // An explicit --password wins over DVE_PASSWORD; with neither, the password is read from
         // stdin.
         var password = GetArg(args, "--password") ?? Environment.GetEnvironmentVariable("DVE_PASSWORD");
-        var apiBase = GetArg(args, "--api-base") ?? "https://www.torrevik.com/api";
+        var apiBase = GetArg(args, "--api-base") ?? TorreVikApiClient.DefaultApiBase;
 
         if (string.IsNullOrEmpty(username))
         {
@@ -342,8 +342,8 @@ public static class Program
 
     private static async Task<int> RunAsync(string[] args)
     {
-        var url = GetArg(args, "--url") ?? "http://127.0.0.1:8480";
-        var apiBase = GetArg(args, "--api-base") ?? "https://www.torrevik.com/api";
+        var url = GetArg(args, "--url") ?? KestrelWebDavHost.DefaultUrl;
+        var apiBase = GetArg(args, "--api-base") ?? TorreVikApiClient.DefaultApiBase;
         var dialogs = UseDialogs(args);
 
         // An app launched from Finder runs with cwd "/" and the console app writes state and
@@ -426,9 +426,8 @@ public static class Program
             Console.Error.WriteLine("Could not retrieve repositories; check the stored account with 'dve-agent status'.");
             if (dialogs)
             {
-                var path = Environment.ProcessPath;
                 Archive.Recovery.Platform.Mac.MacDialogs.Alert(
-                    $"Could not retrieve the repository list for {account.Username}.\n\nCheck the network connection. To sign in again, run in Terminal:\n\"{path}\" logout");
+                    $"Could not retrieve the repository list for {account.Username}.\n\nCheck the network connection. To sign in again, run in Terminal:\n\"{Environment.ProcessPath}\" logout");
             }
             return 1;
         }
