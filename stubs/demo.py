@@ -96,7 +96,7 @@ In another terminal, from the project folder:
   export AWS_ENDPOINT_URL_S3={s3}
   export XDG_DATA_HOME=/tmp/dve-demo        # the agent's account and queue stay out of your home
   dotnet build ArchiveRecovery.slnx
-  alias dve-agent=$PWD/005_DveAgent/bin/Debug/net10.0/dve-agent
+  alias dve-agent=$PWD/Dve.Agent/bin/Debug/net10.0/dve-agent
   dve-agent login --username alice --password alice-pass --api-base {api}/api
   dve-agent status
   dve-agent run --url http://127.0.0.1:8480 --api-base {api}/api
